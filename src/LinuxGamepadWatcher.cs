@@ -1,0 +1,517 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Rewired.Utils;
+using Rewired.Utils.Classes.Data;
+
+internal class LinuxGamepadWatcher : IDisposable
+{
+    private Thread thread;
+
+    private volatile bool stopRequested;
+
+    private volatile IntPtr udevContext;
+
+    private volatile int monitorHandle;
+
+    private volatile IntPtr monitor;
+
+    private volatile Queue<DeviceEndpoint> pendingEvents;
+
+    private volatile Queue<DeviceEndpoint> processingEvents;
+
+    private volatile List<HardwareJoystick> devices;
+
+    private NativeBuffer fdSetBuffer;
+
+    private NativeBuffer timeoutBuffer;
+
+    private Action deviceChanged;
+
+    private bool disposed;
+
+    /// <summary>
+    /// The add and remove accessors swap the delegate with a compare-exchange loop instead of a
+    /// lock. If another thread changes deviceChanged between the read and the swap, the exchange
+    /// returns a different value and the combine or remove is retried on the fresh delegate.
+    /// </summary>
+    public event Action DeviceChanged
+    {
+        add
+        {
+            Action action = deviceChanged;
+            Action action2;
+            do
+            {
+                action2 = action;
+                Action value2 = (Action)Delegate.Combine(action2, value);
+                action = Interlocked.CompareExchange(ref deviceChanged, value2, action2);
+            }
+            while (action != action2);
+        }
+        remove
+        {
+            Action action = deviceChanged;
+            Action action2;
+            do
+            {
+                action2 = action;
+                Action value2 = (Action)Delegate.Remove(action2, value);
+                action = Interlocked.CompareExchange(ref deviceChanged, value2, action2);
+            }
+            while (action != action2);
+        }
+    }
+
+    public LinuxGamepadWatcher()
+    {
+        pendingEvents = new Queue<DeviceEndpoint>();
+        processingEvents = new Queue<DeviceEndpoint>();
+        devices = new List<HardwareJoystick>();
+        try
+        {
+            udevContext = UdevLibraryLoader.LoadLibrary();
+            if (udevContext == IntPtr.Zero)
+            {
+                // If the library does not load, the constructor returns with no monitor, no
+                // enumeration and no thread. udevContext stays zero, thread stays null, and
+                // disposal then skips both the stop and the close.
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+            throw ex;
+        }
+        InitializeMonitor(udevContext);
+        EnumerateDevices(udevContext);
+        thread = new Thread(MonitorThreadLoop);
+        thread.Start();
+        // Spin until the polling thread reports alive, so the constructor returns only after the
+        // loop has started.
+        do
+        {
+        }
+        while (!thread.IsAlive);
+    }
+
+    /// <summary>
+    /// Queued events are moved out under the lock and then handled outside it, so the polling
+    /// thread is held only for the move. The event contents are never read. Any number of events
+    /// greater than zero causes one full re-enumeration and one notification.
+    /// </summary>
+    public void ProcessEvents()
+    {
+        lock (pendingEvents)
+        {
+            while (pendingEvents.Count > 0)
+            {
+                processingEvents.Enqueue(pendingEvents.Dequeue());
+            }
+        }
+        bool flag = false;
+        while (processingEvents.Count > 0)
+        {
+            processingEvents.Dequeue();
+            flag = true;
+        }
+        if (flag)
+        {
+            OnDevicesChanged();
+        }
+    }
+
+    /// <summary>
+    /// Returns a new list filled under the lock. Callers can iterate it while the device list is
+    /// being replaced.
+    /// </summary>
+    public List<IHardwareJoystick> GetJoysticks()
+    {
+        List<IHardwareJoystick> list = new List<IHardwareJoystick>();
+        lock (devices)
+        {
+            for (int i = 0; i < devices.Count; i++)
+            {
+                if (devices[i] is IHardwareJoystick)
+                {
+                    list.Add(devices[i] as IHardwareJoystick);
+                }
+            }
+        }
+        return list;
+    }
+
+    private void InitializeMonitor(IntPtr context)
+    {
+        fdSetBuffer = SBUgnrUjUYYfDWOdCWkaRkaEFDf.DLgEynaiYTbVceJDrjNwuEBKRCD();
+        timeoutBuffer = new NativeBuffer(YXpESBOHBYAKUAauIiJZlwWrIRt.nEUCFshsOwtoNipHzkLnAoVYuPA.HaURWMZvWQTslUxItjIIcnpMHbH);
+        monitor = UdevLibraryLoader.GetDeviceLink(context, "udev");
+        UdevLibraryLoader.SetDeviceSysattr(monitor, "input", null);
+        UdevLibraryLoader.GetDeviceMinorNumber(monitor);
+        monitorHandle = UdevLibraryLoader.GetDeviceDevnum(monitor);
+    }
+
+    private void EnumerateDevices(IntPtr context)
+    {
+        fynfyiiieVdbfLjsifVpJmBGeZn.IqtSAEHrQbvBURMQolQHMBOoHrn();
+        IntPtr enumerator = IntPtr.Zero;
+        List<HardwareIdentifier> list = new List<HardwareIdentifier>();
+        try
+        {
+            enumerator = UdevLibraryLoader.ResolveHandle(context);
+            UdevLibraryLoader.ReadIntAttribute(enumerator, "input");
+            UdevLibraryLoader.ReadIntSymbol(enumerator, "event*");
+            UdevLibraryLoader.CountDevices(enumerator);
+            for (IntPtr entry = UdevLibraryLoader.GetParentDevice(enumerator); entry != IntPtr.Zero; entry = UdevLibraryLoader.GetUdevContext(entry))
+            {
+                string path = (string)UdevLibraryLoader.GetDeviceTags(entry);
+                IntPtr device = UdevLibraryLoader.bsnbBrIdHqrLADehuTocCAexEXEt(context, path);
+                try
+                {
+                    // A continue inside this try still runs the finally. A zero device is skipped
+                    // there, so release runs only for real handles.
+                    if (device == IntPtr.Zero)
+                    {
+                        continue;
+                    }
+                    IntPtr inputDevice = UdevLibraryLoader.GetNextDevice(device);
+                    if (inputDevice == IntPtr.Zero || !UdevLibraryLoader.GetDeviceSyspath(inputDevice).ToString().StartsWith("input"))
+                    {
+                        continue;
+                    }
+                    if (!IsJoystick(inputDevice))
+                    {
+                        continue;
+                    }
+                    HardwareIdentifier item = new HardwareIdentifier();
+                    IntPtr bluetoothDevice = UdevLibraryLoader.FindDevice(device, "bluetooth", "link");
+                    item.IsSimulated = bluetoothDevice != IntPtr.Zero;
+                    item.DisplayName = (string)UdevLibraryLoader.GetDeviceNode(inputDevice);
+                    item.RevisionTag = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "name"));
+                    // A missing or non-hex property leaves the id at its default 0. For example,
+                    // "054c" parses to 1356.
+                    try
+                    {
+                        item.ProductId = Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/vendor"), 16);
+                    }
+                    catch
+                    {
+                    }
+                    try
+                    {
+                        item.VendorId = Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/product"), 16);
+                    }
+                    catch
+                    {
+                    }
+                    // This check runs before list.Add, so filtered devices never reach
+                    // UpdateDevices.
+                    if (fynfyiiieVdbfLjsifVpJmBGeZn.NXuIbUsjVTJPAFdXlsauOJdMpNI((ushort)item.ProductId, (ushort)item.VendorId))
+                    {
+                        continue;
+                    }
+                    // The item is added before its remaining fields are set. The list holds the
+                    // same reference, so the later assignments still show in it.
+                    list.Add(item);
+                    item.LocationPath = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/bustype");
+                    item.oJQulaLEYEPrMzaUTlfjcpyECAnD = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/version");
+                    // Bluetooth devices take the adapter address and the device name. USB devices
+                    // take manufacturer, product and serial. Anything else falls back to the name
+                    // alone.
+                    if (item.IsSimulated)
+                    {
+                        item.ParentKey = (string)UdevLibraryLoader.GetDevicePropertyByName(bluetoothDevice, "address");
+                        item.InstanceKey = item.RevisionTag;
+                    }
+                    else
+                    {
+                        IntPtr usbDevice = UdevLibraryLoader.FindDevice(device, "usb", "usb_device");
+                        if (usbDevice != IntPtr.Zero)
+                        {
+                            item.Alias = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.GetDevicePropertyByName(usbDevice, "manufacturer"));
+                            item.InstanceKey = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.GetDevicePropertyByName(usbDevice, "product"));
+                            item.ScopeKey = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.GetDevicePropertyByName(usbDevice, "serial"));
+                        }
+                        else
+                        {
+                            item.InstanceKey = item.RevisionTag;
+                        }
+                    }
+                    item.Descriptor.RTQFxtsqFVDUshaHOtRKGnTzFaGk = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/abs");
+                    item.Descriptor.uRxEtITLolSHSaQOgNytUwSkUun = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/ev");
+                    item.Descriptor.xDHCdbivfLIOBFlFnrxZeJgfOqGk = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/ff");
+                    item.Descriptor.SkyMpwkfkLTAQGeGEhqGjMpKmeVG = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/key");
+                    item.Descriptor.wKYaeHYhdvgFzJUjzCjOnjEBEwiK = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/led");
+                    item.Descriptor.JHWQyGtuMqptocHJOHMKDdGqzxS = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/msc");
+                    item.Descriptor.AcuXqCtPVcWmUtNeYqNEchRuGJV = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/rel");
+                    item.Descriptor.ZkkVlMEYKvGqjIYfpUhVtUFtKmI = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/snd");
+                    item.Descriptor.hbthigaobJpexkjnDxuEbNsaeCIe = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/sw");
+                    item.ExtraLabel = (string)UdevLibraryLoader.GetDeviceNode(device);
+                    item.SZNTecArMnuaObPVIaYNDmgBtec = (string)UdevLibraryLoader.GetDeviceSyspath(device);
+                    item.ModelName = (string)UdevLibraryLoader.GetDeviceSysname(device);
+                    item.SerialNumber = (string)UdevLibraryLoader.GetDeviceDevnode(device);
+                    item.IdentityText = (string)UdevLibraryLoader.GetDeviceDevnode(device);
+                    item.FirmwareTag = (string)UdevLibraryLoader.GetDevicePropertyValue(device);
+                    // HasOverride is true only when the major number equals exactly 1.
+                    item.HasOverride = UdevLibraryLoader.GetDeviceMajorNumber(device) == 1;
+                    // ComputeIdentity runs last, after every field has been filled.
+                    item.ComputeIdentity();
+                }
+                finally
+                {
+                    if (device != IntPtr.Zero)
+                    {
+                        UdevLibraryLoader.RetainDevice(device);
+                    }
+                }
+            }
+        }
+        catch
+        {
+        }
+        finally
+        {
+            if (enumerator != IntPtr.Zero)
+            {
+                UdevLibraryLoader.FlushLibrary(enumerator);
+            }
+        }
+        UpdateDevices(list);
+    }
+
+    /// <summary>
+    /// Existing JoystickDevice objects that match an identifier are kept as the same instances. A
+    /// new DeviceFilter is kept only when its flag is set, and is disposed otherwise. The shared
+    /// list is replaced under its lock, so readers see either the old set or the new one.
+    /// </summary>
+    private void UpdateDevices(List<HardwareIdentifier> identifiers)
+    {
+        List<HardwareJoystick> list = new List<HardwareJoystick>();
+        lock (devices)
+        {
+            for (int i = 0; i < identifiers.Count; i++)
+            {
+                HardwareIdentifier identifier = identifiers[i];
+                // Null identifiers are skipped rather than matched.
+                if (identifier == null)
+                {
+                    continue;
+                }
+                JoystickDevice existing = FindExistingDevice(devices, identifier);
+                if (existing != null)
+                {
+                    list.Add(existing);
+                    continue;
+                }
+                DeviceFilter deviceFilter = new DeviceFilter(identifier);
+                if (deviceFilter.yzJVReZPiZZVAOjQtCyOFLcFaEw)
+                {
+                    list.Add(deviceFilter);
+                }
+                else
+                {
+                    deviceFilter.Dispose();
+                }
+            }
+            devices.Clear();
+            for (int j = 0; j < list.Count; j++)
+            {
+                devices.Add(list[j]);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Enumeration runs before listeners are called, so a handler calling GetJoysticks sees the new
+    /// list.
+    /// </summary>
+    private void OnDevicesChanged()
+    {
+        EnumerateDevices(udevContext);
+        if (deviceChanged != null)
+        {
+            deviceChanged();
+        }
+    }
+
+    /// <summary>
+    /// Returns the first match, or null when either argument is null or nothing matches. Entries
+    /// that are not JoystickDevice are never returned.
+    /// </summary>
+    private JoystickDevice FindExistingDevice(List<HardwareJoystick> list, HardwareIdentifier identifier)
+    {
+        if (list == null || identifier == null)
+        {
+            return null;
+        }
+        for (int i = 0; i < list.Count; i++)
+        {
+            JoystickDevice joystickDevice = list[i] as JoystickDevice;
+            if (joystickDevice != null && joystickDevice.Matches(identifier))
+            {
+                return joystickDevice;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Three tests are tried in order. First the joystick property, then any js0 through js31 node,
+    /// then the vendor and product pair.
+    /// </summary>
+    private static bool IsJoystick(IntPtr device)
+    {
+        if (HasJoystickProperty(device))
+        {
+            return true;
+        }
+        // Only indices 0 through 31 are probed. A node numbered 32 or higher does not count here.
+        for (int i = 0; i < 32; i++)
+        {
+            string text = (string)UdevLibraryLoader.GetDevicePropertyByName(device, "js" + i + "/dev");
+            if (!string.IsNullOrEmpty(text))
+            {
+                return true;
+            }
+        }
+        try
+        {
+            ushort vendor = (ushort)Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(device, "id/vendor"), 16);
+            ushort product = (ushort)Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(device, "id/product"), 16);
+            return DeviceFilter.rxoXcEtZIvfUfFnpXPpDtmaKURj(vendor, product);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// "1" or any positive integer returns true. Empty text, "0", negative numbers and non-numeric
+    /// text return false.
+    /// </summary>
+    private static bool HasJoystickProperty(IntPtr device)
+    {
+        string text = (string)UdevLibraryLoader.GetDeviceSysattr(device, "ID_INPUT_JOYSTICK");
+        if (string.IsNullOrEmpty(text))
+        {
+            return false;
+        }
+        if (!int.TryParse(text, out var result))
+        {
+            return false;
+        }
+        return result > 0;
+    }
+
+    /// <summary>
+    /// stopRequested is volatile, so each pass reads the current value. The 250 ms sleep sets the
+    /// poll rate and bounds how long a stop request waits.
+    /// </summary>
+    private void MonitorThreadLoop()
+    {
+        while (!stopRequested)
+        {
+            PollMonitor(monitorHandle, monitor);
+            Thread.Sleep(250);
+        }
+    }
+
+    /// <summary>
+    /// The pendingEvents lock is held for the whole drain, so ProcessEvents cannot take events out
+    /// partway through a batch. Draining ends on a negative wait result, on the handle not being
+    /// ready, or when no device is returned.
+    /// </summary>
+    private void PollMonitor(int handle, IntPtr monitorPtr)
+    {
+        lock (pendingEvents)
+        {
+            SBUgnrUjUYYfDWOdCWkaRkaEFDf.fnyjrvLknZkrnJGeNjwNmeXPPyG(fdSetBuffer);
+            while (true)
+            {
+                SBUgnrUjUYYfDWOdCWkaRkaEFDf.NgSbRyNGbTGjTOoQLbZfpMrYBXhB(handle, fdSetBuffer);
+                // The count argument is one past the handle, so it covers descriptors 0 through
+                // handle.
+                if (SBUgnrUjUYYfDWOdCWkaRkaEFDf.trKESigJcuQMCCbmIRyQSByvFUf(handle + 1, fdSetBuffer, IntPtr.Zero, IntPtr.Zero, timeoutBuffer) < 0)
+                {
+                    break;
+                }
+                if (!SBUgnrUjUYYfDWOdCWkaRkaEFDf.jMRpgctCjGmyaqyaiOTfapfgsEb(handle, fdSetBuffer))
+                {
+                    break;
+                }
+                IntPtr intPtr = UdevLibraryLoader.GetParentContext(monitorPtr);
+                if (intPtr == IntPtr.Zero)
+                {
+                    break;
+                }
+                _ = (string)UdevLibraryLoader.GetDeviceParent(intPtr);
+                DeviceEndpoint item = new DeviceEndpoint((string)UdevLibraryLoader.GetDeviceDevnode(intPtr), (string)UdevLibraryLoader.GetSubsystemName(intPtr), (string)UdevLibraryLoader.GetDevicePropertyValue(intPtr), (string)UdevLibraryLoader.GetDeviceParent(intPtr));
+                pendingEvents.Enqueue(item);
+                // Each received device is released once its strings have been copied into the
+                // endpoint.
+                UdevLibraryLoader.RetainDevice(intPtr);
+            }
+        }
+    }
+
+    /// <summary>
+    /// With wait set, the caller spins until the loop sees the flag. That can take up to one poll
+    /// plus the 250 ms sleep.
+    /// </summary>
+    private void StopThread(bool wait)
+    {
+        if (thread == null)
+        {
+            return;
+        }
+        stopRequested = true;
+        if (wait)
+        {
+            while (thread.IsAlive)
+            {
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        Dispose2(true);
+        GC.SuppressFinalize(this);
+    }
+
+    ~LinuxGamepadWatcher()
+    {
+        Dispose2(false);
+    }
+
+    /// <summary>
+    /// Devices are disposed only on the explicit path. Stopping the thread and closing the context
+    /// also run from the finalizer. disposed is set last, so a repeat call after completion does
+    /// nothing.
+    /// </summary>
+    protected virtual void Dispose2(bool disposing)
+    {
+        if (disposed)
+        {
+            return;
+        }
+        if (disposing)
+        {
+            for (int i = 0; i < devices.Count; i++)
+            {
+                if (devices[i] != null)
+                {
+                    devices[i].Dispose();
+                }
+            }
+            devices.Clear();
+        }
+        StopThread(true);
+        if (udevContext != IntPtr.Zero)
+        {
+            UdevLibraryLoader.CloseLibrary(udevContext);
+        }
+        disposed = true;
+    }
+}
