@@ -75,19 +75,19 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 			for(int i = 0; i < _buttonCount; i++) {
 				// Each key code is visited once during detection, so Add never sees a duplicate
 				// here.
-				_rawButtonsById.Add(_buttons[i].Code, _buttons[i]);
+				_rawButtonsById.Add(_buttons[i].KeyCode, _buttons[i]);
 			}
 		}
 		if(_axisCount > 0) {
 			_rawAxesById = new Dictionary<int, AxisInput>();
 			for(int i = 0; i < _axisCount; i++) {
-				_rawAxesById.Add(_axes[i].Code, _axes[i]);
+				_rawAxesById.Add(_axes[i].KeyCode, _axes[i]);
 			}
 		}
 		if(_hatCount > 0) {
 			_rawHatsById = new Dictionary<int, StickAngleSource>();
 			for(int i = 0; i < _hatCount; i++) {
-				_rawHatsById.Add(_hats[i].Code, _hats[i]);
+				_rawHatsById.Add(_hats[i].KeyCode, _hats[i]);
 			}
 		}
 
@@ -202,19 +202,19 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 			// Once set, this stays true for the life of the object and the scans are skipped.
 			if(hasUserBeenInControl) return true;
 			for(int i = 0; i < _axisCount; i++) {
-				if(_axes[i].WasActive) {
+				if(_axes[i].Activated) {
 					hasUserBeenInControl = true;
 					return true;
 				}
 			}
 			for(int i = 0; i < _buttonCount; i++) {
-				if(_buttons[i].WasActive) {
+				if(_buttons[i].Activated) {
 					hasUserBeenInControl = true;
 					return true;
 				}
 			}
 			for(int i = 0; i < _hatCount; i++) {
-				if(_hats[i].WasActive) {
+				if(_hats[i].Activated) {
 					hasUserBeenInControl = true;
 					return true;
 				}
@@ -230,7 +230,7 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 
 	public int GetAxisRawValue(int index) {
 		if(index < 0 || index >= _axisCount) return 0;
-		return _axes[index].RawValue;
+		return _axes[index].CurrentState;
 	}
 
 	public bool GetButtonValue(int index) {
@@ -346,12 +346,12 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 		float t = ReInput.realTime;
 		for(int i = 0; i < _axisCount; i++) {
 			// Relative axes are skipped because they have no absolute range to read.
-			if(!_axes[i].Settings.IsAbsolute || !CheckRawAxisState(_axes[i].Code, _absInfo)) continue;
+			if(!_axes[i].Settings.IsAbsolute || !CheckRawAxisState(_axes[i].KeyCode, _absInfo)) continue;
 			_absInfo.Refresh();
 			_axes[i].ResetState(_absInfo.Version, t);
 		}
 		for(int i = 0; i < _hatCount; i++) {
-			if(CheckRawAxisState(_hats[i].Code, _absInfo)) {
+			if(CheckRawAxisState(_hats[i].KeyCode, _absInfo)) {
 				_absInfo.Refresh();
 				_hats[i].UpdateAxis(_absInfo.Version, 0, t);
 			}
@@ -361,7 +361,7 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 		}
 		ReadKeyState(_inputBuffer);
 		for(int i = 0; i < _buttonCount; i++) {
-			_buttons[i].UpdateValue(Decode(_buttons[i].Code, _inputBuffer), t);
+			_buttons[i].UpdateValue(Decode(_buttons[i].KeyCode, _inputBuffer), t);
 		}
 	}
 
@@ -399,7 +399,7 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 			int min, center, max;
 			Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)vendorId, (ushort)productId, out min, out center, out max);
 			return AxisInput.CreateTimed(rawIndex,
-				new RangeConfig(min, center, max, timeout)
+				new RangeConfig(min, max, center, timeout)
 			);
 		} else {
 		  return AxisInput.CreateDefault(rawIndex);

@@ -232,23 +232,23 @@ internal class JoystickInputManager : PlatformInputManager
             JoystickController joy = new JoystickController(getHardwareJoystickMap_InputManager);
             joy.hardwareJoystick = source;
 
-            joy.deviceGuid = hardware.zvBKqNbRyvSUALeiaFnNrgnFhbOF;
-            joy.instanceName = hardware.BpoklBdRtWnYeaWgLnGMWNyqyyt;
-            joy.productName = hardware.BpoklBdRtWnYeaWgLnGMWNyqyyt;
-            joy.systemDeviceName = hardware.BiqLITuuIUGwWieHeewjlsMWmWC;
-            joy.pidVid = hardware.mgvqILENSKBvGgFeUtGvUfwGSNN;
-            joy.productId = hardware.EMjxlvehEjaYXEWpWtWWoNlDhnAs;
-            joy.productVersion = hardware.KyLcABCerSuMCqEwaSfAQOnqtWpk;
-            joy.joystickKind = hardware.vSQmNxozcNGHudgglJWokdYBcMWh;
-            joy.hardwareIndex = source.yYhulajNMnBiQBEclSqJafBGtQhN;
-            joy.rawAxisCount = source.duXZlTZsZoUORlwcUZOHbYArTwO;
-            joy.rawButtonCount = source.iJMdBIFCFcSOJHVlEyPdvIRjCunk;
-            joy.rawHatCount = source.IOhMbFtUeaKAYCbVwLooBwGxeuS;
-            joy.isBluetoothDevice = hardware.jidNHCUQinkujZMpMxhlQmjXaEI;
-            joy.supportsVibration = hardware.xqOdevlONFBoqNAxSAlaEXZGuHhk;
-            joy.vibrationMotorCount = hardware.BXROrycHfODzgTwbiacFOCerUAa;
+            joy.deviceGuid = hardware.DeviceGuid;
+            joy.instanceName = hardware.ProductName;
+            joy.productName = hardware.ProductName;
+            joy.systemDeviceName = hardware.SystemDeviceName;
+            joy.pidVid = hardware.PidVid;
+            joy.productId = hardware.ProductId;
+            joy.productVersion = hardware.ProductVersion;
+            joy.joystickKind = hardware.InputSourceType;
+            joy.hardwareIndex = source.PlayerIndex;
+            joy.rawAxisCount = source.AxisCount;
+            joy.rawButtonCount = source.ButtonCount;
+            joy.rawHatCount = source.HatCount;
+            joy.isBluetoothDevice = hardware.IsBluetoothDevice;
+            joy.supportsVibration = hardware.SupportsVibration;
+            joy.vibrationMotorCount = hardware.VibrationMotorCount;
 
-            joy.@extension = hardware.dMScZAgyaGluJDniWRAAdpMweNlc;
+            joy.@extension = hardware.Extension;
             // The device is acquired before Setup because Setup calls Update, which reads from the
             // hardware.
             hardware.Acquire();             // Acquire the device explicitly
@@ -470,7 +470,7 @@ internal class JoystickInputManager : PlatformInputManager
         for (int i = 0; i < hardwareCount; i++)
         {
             if (hardwareJoysticks[i] == null) continue;
-            if (!HasJoystickWithDeviceGuid(((HardwareJoystick)hardwareJoysticks[i]).zvBKqNbRyvSUALeiaFnNrgnFhbOF)) return true;
+            if (!HasJoystickWithDeviceGuid(((HardwareJoystick)hardwareJoysticks[i]).DeviceGuid)) return true;
         }
 
         // Look for missing ones that existed before but now no longer exist
@@ -500,7 +500,7 @@ internal class JoystickInputManager : PlatformInputManager
         for (int i = 0; i < hardwareCount; i++)
         {
             if (hardwareJoysticks[i] == null) continue;
-            if (((HardwareJoystick)hardwareJoysticks[i]).zvBKqNbRyvSUALeiaFnNrgnFhbOF == deviceGuid) return true;
+            if (((HardwareJoystick)hardwareJoysticks[i]).DeviceGuid == deviceGuid) return true;
         }
         return false;
     }
@@ -769,7 +769,7 @@ internal class JoystickInputManager : PlatformInputManager
 
             // Once set, the flag stays true for the lifetime of this controller. CopyFrom carries
             // it over when a device is matched to a previous instance.
-            if (!this.hasReceivedInput && this.hardwareJoystick.aRfPgeNnyTYCtcbwnmXceEinxFk) this.hasReceivedInput = true;
+            if (!this.hasReceivedInput && this.hardwareJoystick.HasPressedInput) this.hasReceivedInput = true;
         }
 
         [CustomObfuscation(rename=false)]
@@ -1174,10 +1174,10 @@ internal class JoystickInputManager : PlatformInputManager
 
         private ControlDeviceType ToDeviceType(JoystickKind kind)
         {
-            if (kind == JoystickKind.yjhwHJyIDSHySGkUweUrUVQKNgm) return (ControlDeviceType)0;
+            if (kind == JoystickKind.Unknown) return (ControlDeviceType)0;
             else if (kind == 0) return (ControlDeviceType)2;
-            else if (kind == JoystickKind.aYhRgTJqncODPXZFStlKkBdNKrK) return (ControlDeviceType)3;
-            else if (kind == JoystickKind.DyeSJfKSauEcYRsxFLRtxCzTcnq) return (ControlDeviceType)1;
+            else if (kind == JoystickKind.Wheel) return (ControlDeviceType)3;
+            else if (kind == JoystickKind.Gamepad) return (ControlDeviceType)1;
             return (ControlDeviceType)100;
         }
 
@@ -1219,7 +1219,7 @@ internal class JoystickInputManager : PlatformInputManager
         {
             return InputTools.FormatHardwareIdentifierString(string.Format("{0}{1}{2}{3}{4}",
                 ReInput.currentPlatform.ToString(),
-                this.hardwareJoystick.teJZTRADyyYWhKrMyTvheyaPcmt,
+                this.hardwareJoystick.Source,
                 this.productName,
                 this.productId,
                 this.pidVid.ToProductGuid()));
@@ -1229,7 +1229,7 @@ internal class JoystickInputManager : PlatformInputManager
         {
             // Properties
             controllerHWInfo.inputManagerSource = (InputSource)7;
-            controllerHWInfo.inputSource = this.hardwareJoystick.teJZTRADyyYWhKrMyTvheyaPcmt;
+            controllerHWInfo.inputSource = this.hardwareJoystick.Source;
 
             controllerHWInfo.deviceType = ToDeviceType(this.joystickKind);
             controllerHWInfo.hardwareIdentifier = GetHardwareIdentifier();

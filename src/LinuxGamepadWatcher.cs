@@ -143,8 +143,8 @@ internal class LinuxGamepadWatcher : IDisposable
 
     private void InitializeMonitor(IntPtr context)
     {
-        fdSetBuffer = SBUgnrUjUYYfDWOdCWkaRkaEFDf.DLgEynaiYTbVceJDrjNwuEBKRCD();
-        timeoutBuffer = new NativeBuffer(YXpESBOHBYAKUAauIiJZlwWrIRt.nEUCFshsOwtoNipHzkLnAoVYuPA.HaURWMZvWQTslUxItjIIcnpMHbH);
+        fdSetBuffer = LibC.CreateFdSet();
+        timeoutBuffer = new NativeBuffer(LinuxNativeConstants.Sizes.Timeval);
         monitor = UdevLibraryLoader.GetDeviceLink(context, "udev");
         UdevLibraryLoader.SetDeviceSysattr(monitor, "input", null);
         UdevLibraryLoader.GetDeviceMinorNumber(monitor);
@@ -153,7 +153,7 @@ internal class LinuxGamepadWatcher : IDisposable
 
     private void EnumerateDevices(IntPtr context)
     {
-        fynfyiiieVdbfLjsifVpJmBGeZn.IqtSAEHrQbvBURMQolQHMBOoHrn();
+        ExcludedDevices.Initialize();
         IntPtr enumerator = IntPtr.Zero;
         List<HardwareIdentifier> list = new List<HardwareIdentifier>();
         try
@@ -165,7 +165,7 @@ internal class LinuxGamepadWatcher : IDisposable
             for (IntPtr entry = UdevLibraryLoader.GetParentDevice(enumerator); entry != IntPtr.Zero; entry = UdevLibraryLoader.GetUdevContext(entry))
             {
                 string path = (string)UdevLibraryLoader.GetDeviceTags(entry);
-                IntPtr device = UdevLibraryLoader.bsnbBrIdHqrLADehuTocCAexEXEt(context, path);
+                IntPtr device = UdevLibraryLoader.GetDeviceFromPath(context, path);
                 try
                 {
                     // A continue inside this try still runs the finally. A zero device is skipped
@@ -192,21 +192,21 @@ internal class LinuxGamepadWatcher : IDisposable
                     // "054c" parses to 1356.
                     try
                     {
-                        item.ProductId = Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/vendor"), 16);
+                        item.ProductId = Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/product"), 16);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        item.VendorId = Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/product"), 16);
+                        item.VendorId = Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/vendor"), 16);
                     }
                     catch
                     {
                     }
                     // This check runs before list.Add, so filtered devices never reach
                     // UpdateDevices.
-                    if (fynfyiiieVdbfLjsifVpJmBGeZn.NXuIbUsjVTJPAFdXlsauOJdMpNI((ushort)item.ProductId, (ushort)item.VendorId))
+                    if (ExcludedDevices.IsExcluded((ushort)item.ProductId, (ushort)item.VendorId))
                     {
                         continue;
                     }
@@ -214,7 +214,7 @@ internal class LinuxGamepadWatcher : IDisposable
                     // same reference, so the later assignments still show in it.
                     list.Add(item);
                     item.LocationPath = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/bustype");
-                    item.oJQulaLEYEPrMzaUTlfjcpyECAnD = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/version");
+                    item.IdentitySuffix = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/version");
                     // Bluetooth devices take the adapter address and the device name. USB devices
                     // take manufacturer, product and serial. Anything else falls back to the name
                     // alone.
@@ -237,17 +237,17 @@ internal class LinuxGamepadWatcher : IDisposable
                             item.InstanceKey = item.RevisionTag;
                         }
                     }
-                    item.Descriptor.RTQFxtsqFVDUshaHOtRKGnTzFaGk = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/abs");
-                    item.Descriptor.uRxEtITLolSHSaQOgNytUwSkUun = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/ev");
-                    item.Descriptor.xDHCdbivfLIOBFlFnrxZeJgfOqGk = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/ff");
-                    item.Descriptor.SkyMpwkfkLTAQGeGEhqGjMpKmeVG = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/key");
-                    item.Descriptor.wKYaeHYhdvgFzJUjzCjOnjEBEwiK = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/led");
-                    item.Descriptor.JHWQyGtuMqptocHJOHMKDdGqzxS = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/msc");
-                    item.Descriptor.AcuXqCtPVcWmUtNeYqNEchRuGJV = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/rel");
-                    item.Descriptor.ZkkVlMEYKvGqjIYfpUhVtUFtKmI = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/snd");
-                    item.Descriptor.hbthigaobJpexkjnDxuEbNsaeCIe = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/sw");
+                    item.Descriptor.ManufacturerName = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/abs");
+                    item.Descriptor.ProductName = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/ev");
+                    item.Descriptor.SerialText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/ff");
+                    item.Descriptor.RevisionText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/key");
+                    item.Descriptor.DescriptionText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/led");
+                    item.Descriptor.VendorLabel = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/msc");
+                    item.Descriptor.CategoryText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/rel");
+                    item.Descriptor.InterfaceText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/snd");
+                    item.Descriptor.DriverText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/sw");
                     item.ExtraLabel = (string)UdevLibraryLoader.GetDeviceNode(device);
-                    item.SZNTecArMnuaObPVIaYNDmgBtec = (string)UdevLibraryLoader.GetDeviceSyspath(device);
+                    item.AuxiliaryKey = (string)UdevLibraryLoader.GetDeviceSyspath(device);
                     item.ModelName = (string)UdevLibraryLoader.GetDeviceSysname(device);
                     item.SerialNumber = (string)UdevLibraryLoader.GetDeviceDevnode(device);
                     item.IdentityText = (string)UdevLibraryLoader.GetDeviceDevnode(device);
@@ -304,7 +304,7 @@ internal class LinuxGamepadWatcher : IDisposable
                     continue;
                 }
                 DeviceFilter deviceFilter = new DeviceFilter(identifier);
-                if (deviceFilter.yzJVReZPiZZVAOjQtCyOFLcFaEw)
+                if (deviceFilter.IsConnected)
                 {
                     list.Add(deviceFilter);
                 }
@@ -378,7 +378,7 @@ internal class LinuxGamepadWatcher : IDisposable
         {
             ushort vendor = (ushort)Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(device, "id/vendor"), 16);
             ushort product = (ushort)Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(device, "id/product"), 16);
-            return DeviceFilter.rxoXcEtZIvfUfFnpXPpDtmaKURj(vendor, product);
+            return DeviceFilter.IsSupportedDevice(vendor, product);
         }
         catch
         {
@@ -426,17 +426,17 @@ internal class LinuxGamepadWatcher : IDisposable
     {
         lock (pendingEvents)
         {
-            SBUgnrUjUYYfDWOdCWkaRkaEFDf.fnyjrvLknZkrnJGeNjwNmeXPPyG(fdSetBuffer);
+            LibC.FdZero(fdSetBuffer);
             while (true)
             {
-                SBUgnrUjUYYfDWOdCWkaRkaEFDf.NgSbRyNGbTGjTOoQLbZfpMrYBXhB(handle, fdSetBuffer);
+                LibC.FdSet(handle, fdSetBuffer);
                 // The count argument is one past the handle, so it covers descriptors 0 through
                 // handle.
-                if (SBUgnrUjUYYfDWOdCWkaRkaEFDf.trKESigJcuQMCCbmIRyQSByvFUf(handle + 1, fdSetBuffer, IntPtr.Zero, IntPtr.Zero, timeoutBuffer) < 0)
+                if (LibC.Select(handle + 1, fdSetBuffer, IntPtr.Zero, IntPtr.Zero, timeoutBuffer) < 0)
                 {
                     break;
                 }
-                if (!SBUgnrUjUYYfDWOdCWkaRkaEFDf.jMRpgctCjGmyaqyaiOTfapfgsEb(handle, fdSetBuffer))
+                if (!LibC.FdIsSet(handle, fdSetBuffer))
                 {
                     break;
                 }
