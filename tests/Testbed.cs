@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Rewired;
 using Rewired.Data;
+using Rewired.Interfaces;
 using Rewired.Platforms;
 using Rewired.Utils.Platforms.Linux;
 using Xunit;
@@ -104,6 +105,7 @@ internal sealed class Host : IDisposable {
     public readonly PlatformInputManager Manager;
     public readonly List<BridgedController> Connected = new List<BridgedController>();
     public readonly List<int> Disconnected = new List<int>();
+    public readonly List<IInputManagerJoystickPublic> Info = new List<IInputManagerJoystickPublic>();
 
     public Host(Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> map = null) {
         Manager = map == null
@@ -111,6 +113,7 @@ internal sealed class Host : IDisposable {
             : new JoystickInputManager(ReInput.UserData.ConfigVars, map, ReInput.GetNewJoystickId, true, false, false, true);
         Manager.DeviceConnectedEvent += Connected.Add;
         Manager.DeviceDisconnectedEvent += e => Disconnected.Add(e.joystickId);
+        Manager.UpdateControllerInfoEvent += e => Info.Add(e.joystick);
         Manager.Initialize();
     }
 
