@@ -1,11 +1,7 @@
 using System;
 using System.Linq;
 using Rewired;
-using Rewired.Data;
-using Rewired.Data.Mapping;
 using Xunit;
-using Axis = Rewired.Data.Mapping.HardwareJoystickMap.Platform_Linux_Base.Axis;
-using Button = Rewired.Data.Mapping.HardwareJoystickMap.Platform_Linux_Base.Button;
 
 /// <summary>
 /// The rules the jobs rest on.
