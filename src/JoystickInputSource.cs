@@ -34,13 +34,15 @@ internal class JoystickInputSource : IInputSource, IDisposable {
 	}
 
 	public void UpdateDevices(UpdateLoopType updateLoop) {
-		foreach(HardwareJoystick device in GetJoysticks<HardwareJoystick>()) {
+		if(watcher == null) return;
+		foreach(HardwareJoystick device in watcher.GetJoysticks()) {
 			device.Update(updateLoop);
 		}
 	}
 
 	public void UpdateFinished() {
-		foreach(HardwareJoystick device in GetJoysticks<HardwareJoystick>()) {
+		if(watcher == null) return;
+		foreach(HardwareJoystick device in watcher.GetJoysticks()) {
 			device.UpdateFinished();
 		}
 	}
