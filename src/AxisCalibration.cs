@@ -41,7 +41,7 @@ internal class AxisCalibration {
             max = 32767;
         }
         if (min < 0 && max > 0) {
-            this.Zero = max + 1 + min;
+            this.Zero = max + 1 + min >> 1;
         } else {
             if (min >= max || max <= 0) {
                 this.Zero = 0;

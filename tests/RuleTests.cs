@@ -23,6 +23,10 @@ public class RuleTests {
         Assert.Equal(0f, trigger.AxisValue);
         trigger.ResetState(255, 0f);
         Assert.Equal(1f, trigger.AxisValue);
+        // A small signed range rests at its middle, not at the sum of its ends.
+        AxisInput small = AxisInput.CreateAbsolute(1, new NativeRecord { Flags = -1, Count = 1 });
+        small.ResetState(1, 0f);
+        Assert.Equal(1f, small.AxisValue);
     }
 
     [Fact]
