@@ -313,6 +313,14 @@ internal class LinuxGamepadWatcher : IDisposable
                     deviceFilter.Dispose();
                 }
             }
+            // Devices that are no longer found are disposed, which closes their nodes.
+            for (int j = 0; j < devices.Count; j++)
+            {
+                if (!list.Contains(devices[j]))
+                {
+                    devices[j].Dispose();
+                }
+            }
             devices.Clear();
             for (int j = 0; j < list.Count; j++)
             {

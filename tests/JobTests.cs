@@ -56,9 +56,12 @@ public class JobTests {
         using (var testbed = new Testbed().AddPad())
         using (var host = new Host()) {
             BridgedController first = host.Connected[0];
+            string node = new FileInfo("/dev/input/event7").LinkTarget;
             testbed.Remove(Testbed.PadPath());
             Assert.True(host.RunUntil(() => host.Disconnected.Count == 1));
             Assert.Equal(first.sourceJoystick.rewiredId, host.Disconnected[0]);
+            // The removed pad's node is closed.
+            Assert.DoesNotContain(node, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
             // umockdev keeps the old node, so the pad comes back on the next one, as it may on a real machine.
             testbed.AddPad(8, withParents: false);
             testbed.Uevent(Testbed.PadPath(8), "add");
