@@ -410,6 +410,7 @@ internal class JoystickInputManager : PlatformInputManager
                 // its identity without a jump in state.
                 joystick.CopyFrom(previousJoystick);
                 _registry.Register(joystick);
+                break;
             }
         }
     }
