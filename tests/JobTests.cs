@@ -13,7 +13,7 @@ using Xunit;
 /// </summary>
 public class JobTests {
     // Button 0 (BTN_SOUTH) down, the left stick right, the hat up and right, after the hat's first second.
-    private const string Input = "E: 0.000000 0000 0000 0\nE: 1.200000 0001 0130 1\nE: 1.200000 0003 0000 32767\nE: 1.200000 0003 0010 1\nE: 1.200000 0003 0011 -1\nE: 1.200000 0000 0000 0\n";
+    private const string Input = "E: 0.000000 0000 0000 0\nE: 2.000000 0001 0130 1\nE: 2.000000 0003 0000 32767\nE: 2.000000 0003 0010 1\nE: 2.000000 0003 0011 -1\nE: 2.000000 0000 0000 0\n";
 
     [Fact]
     public void StartsOnLinuxFromTheInitializer() {

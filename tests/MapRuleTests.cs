@@ -14,8 +14,8 @@ public class MappedPad {
     public readonly ControllerDataUpdater Data;
 
     public MappedPad() {
-        string events = "E: 0.000000 0000 0000 0\nE: 1.200000 0001 0130 1\nE: 1.200000 0001 0131 1\nE: 1.200000 0003 0000 32767\n" +
-            "E: 1.200000 0003 0010 1\nE: 1.200000 0003 0011 -1\nE: 1.200000 0000 0000 0\n";
+        string events = "E: 0.000000 0000 0000 0\nE: 2.000000 0001 0130 1\nE: 2.000000 0001 0131 1\nE: 2.000000 0003 0000 32767\n" +
+            "E: 2.000000 0003 0010 1\nE: 2.000000 0003 0011 -1\nE: 2.000000 0000 0000 0\n";
         using (new Testbed().AddPad(events: events))
         using (var host = new Host(Map)) {
             BridgedController pad = host.Connected[0];
