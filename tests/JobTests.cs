@@ -12,8 +12,9 @@ using Xunit;
 /// One test a job, each starting where the host starts.
 /// </summary>
 public class JobTests {
-    // Button 0 (BTN_SOUTH) down, the left stick right, the hat up and right, after the hat's first second.
-    private const string Input = "E: 0.000000 0000 0000 0\nE: 2.000000 0001 0130 1\nE: 2.000000 0003 0000 32767\nE: 2.000000 0003 0010 1\nE: 2.000000 0003 0011 -1\nE: 2.000000 0000 0000 0\n";
+    // The left stick right, the hat up and right, then button 0 (BTN_SOUTH) down, after the hat's first second.
+    // umockdev writes the events one at a time, so the button, read last, shows that the others have landed.
+    private const string Input = "E: 0.000000 0000 0000 0\nE: 2.000000 0003 0000 32767\nE: 2.000000 0003 0010 1\nE: 2.000000 0003 0011 -1\nE: 2.000000 0001 0130 1\nE: 2.000000 0000 0000 0\n";
 
     [Fact]
     public void StartsOnLinuxFromTheInitializer() {
