@@ -8,86 +8,86 @@ internal static class FallbackUdevApi {
 	private const string Library = "libudev";
 
 	[DllImport(Library, EntryPoint = "udev_new")]
-	public static extern IntPtr LoadLibrary();
+	public static extern IntPtr UdevNew();
 
 	[DllImport(Library, EntryPoint = "udev_unref")]
-	public static extern void CloseLibrary(IntPtr udev);
+	public static extern void UdevUnref(IntPtr udev);
 
 	[DllImport(Library, EntryPoint = "udev_enumerate_new")]
-	public static extern IntPtr ResolveHandle(IntPtr udev);
+	public static extern IntPtr EnumerateNew(IntPtr udev);
 
 	[DllImport(Library, EntryPoint = "udev_enumerate_unref")]
-	public static extern void FlushLibrary(IntPtr enumerate);
+	public static extern void EnumerateUnref(IntPtr enumerate);
 
 	[DllImport(Library, EntryPoint = "udev_enumerate_add_match_subsystem")]
-	public static extern int ReadIntAttribute(IntPtr enumerate, string subsystem);
+	public static extern int EnumerateAddMatchSubsystem(IntPtr enumerate, string subsystem);
 
 	[DllImport(Library, EntryPoint = "udev_enumerate_add_match_sysname")]
-	public static extern int ReadIntSymbol(IntPtr enumerate, string sysname);
+	public static extern int EnumerateAddMatchSysname(IntPtr enumerate, string sysname);
 
 	[DllImport(Library, EntryPoint = "udev_enumerate_scan_devices")]
-	public static extern int CountDevices(IntPtr enumerate);
+	public static extern int EnumerateScanDevices(IntPtr enumerate);
 
 	[DllImport(Library, EntryPoint = "udev_enumerate_get_list_entry")]
-	public static extern IntPtr GetParentDevice(IntPtr enumerate);
+	public static extern IntPtr EnumerateGetListEntry(IntPtr enumerate);
 
 	[DllImport(Library, EntryPoint = "udev_list_entry_get_next")]
-	public static extern IntPtr GetUdevContext(IntPtr listEntry);
+	public static extern IntPtr ListEntryGetNext(IntPtr listEntry);
 
 	[DllImport(Library, EntryPoint = "udev_list_entry_get_name")]
-	public static extern NativeUtf8String GetDeviceTags(IntPtr listEntry);
+	public static extern NativeUtf8String ListEntryGetName(IntPtr listEntry);
 
 	[DllImport(Library, EntryPoint = "udev_device_new_from_syspath")]
-	public static extern IntPtr GetDeviceFromPath(IntPtr udev, string syspath);
+	public static extern IntPtr DeviceNewFromSyspath(IntPtr udev, string syspath);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_parent")]
-	public static extern IntPtr GetNextDevice(IntPtr device);
+	public static extern IntPtr DeviceGetParent(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_unref")]
-	public static extern void RetainDevice(IntPtr device);
+	public static extern void DeviceUnref(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_subsystem")]
-	public static extern NativeUtf8String GetSubsystemName(IntPtr device);
+	public static extern NativeUtf8String DeviceGetSubsystem(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_devtype")]
-	public static extern NativeUtf8String GetDevicePropertyValue(IntPtr device);
+	public static extern NativeUtf8String DeviceGetDevtype(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_sysname")]
-	public static extern NativeUtf8String GetDeviceSyspath(IntPtr device);
+	public static extern NativeUtf8String DeviceGetSysname(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_syspath")]
-	public static extern NativeUtf8String GetDeviceSysname(IntPtr device);
+	public static extern NativeUtf8String DeviceGetSyspath(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_devpath")]
-	public static extern NativeUtf8String GetDeviceNode(IntPtr device);
+	public static extern NativeUtf8String DeviceGetDevpath(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_devnode")]
-	public static extern NativeUtf8String GetDeviceDevnode(IntPtr device);
+	public static extern NativeUtf8String DeviceGetDevnode(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_is_initialized")]
-	public static extern int GetDeviceMajorNumber(IntPtr device);
+	public static extern int DeviceGetIsInitialized(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_property_value")]
-	public static extern NativeUtf8String GetDeviceSysattr(IntPtr device, string key);
+	public static extern NativeUtf8String DeviceGetPropertyValue(IntPtr device, string key);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_sysattr_value")]
-	public static extern NativeUtf8String GetDevicePropertyByName(IntPtr device, string sysattr);
+	public static extern NativeUtf8String DeviceGetSysattrValue(IntPtr device, string sysattr);
 
 	[DllImport(Library, EntryPoint = "udev_device_get_action")]
-	public static extern NativeUtf8String GetDeviceParent(IntPtr device);
+	public static extern NativeUtf8String DeviceGetAction(IntPtr device);
 
 	[DllImport(Library, EntryPoint = "udev_monitor_new_from_netlink")]
-	public static extern IntPtr GetDeviceLink(IntPtr udev, string name);
+	public static extern IntPtr MonitorNewFromNetlink(IntPtr udev, string name);
 
 	[DllImport(Library, EntryPoint = "udev_monitor_filter_add_match_subsystem_devtype")]
-	public static extern int SetDeviceSysattr(IntPtr monitor, string subsystem, string devtype);
+	public static extern int MonitorFilterAddMatchSubsystemDevtype(IntPtr monitor, string subsystem, string devtype);
 
 	[DllImport(Library, EntryPoint = "udev_monitor_enable_receiving")]
-	public static extern int GetDeviceMinorNumber(IntPtr monitor);
+	public static extern int MonitorEnableReceiving(IntPtr monitor);
 
 	[DllImport(Library, EntryPoint = "udev_monitor_get_fd")]
-	public static extern int GetDeviceDevnum(IntPtr monitor);
+	public static extern int MonitorGetFd(IntPtr monitor);
 
 	[DllImport(Library, EntryPoint = "udev_monitor_receive_device")]
-	public static extern IntPtr GetParentContext(IntPtr monitor);
+	public static extern IntPtr MonitorReceiveDevice(IntPtr monitor);
 }

@@ -70,7 +70,7 @@ internal class LinuxGamepadWatcher : IDisposable
         devices = new List<HardwareJoystick>();
         try
         {
-            udevContext = UdevLibraryLoader.LoadLibrary();
+            udevContext = UdevLibraryLoader.UdevNew();
             if (udevContext == IntPtr.Zero)
             {
                 // If the library does not load, the constructor returns with no monitor, no
@@ -145,10 +145,10 @@ internal class LinuxGamepadWatcher : IDisposable
     {
         fdSetBuffer = LibC.CreateFdSet();
         timeoutBuffer = new NativeBuffer(LinuxNativeConstants.Sizes.Timeval);
-        monitor = UdevLibraryLoader.GetDeviceLink(context, "udev");
-        UdevLibraryLoader.SetDeviceSysattr(monitor, "input", null);
-        UdevLibraryLoader.GetDeviceMinorNumber(monitor);
-        monitorHandle = UdevLibraryLoader.GetDeviceDevnum(monitor);
+        monitor = UdevLibraryLoader.MonitorNewFromNetlink(context, "udev");
+        UdevLibraryLoader.MonitorFilterAddMatchSubsystemDevtype(monitor, "input", null);
+        UdevLibraryLoader.MonitorEnableReceiving(monitor);
+        monitorHandle = UdevLibraryLoader.MonitorGetFd(monitor);
     }
 
     private void EnumerateDevices(IntPtr context)
@@ -158,14 +158,14 @@ internal class LinuxGamepadWatcher : IDisposable
         List<HardwareIdentifier> list = new List<HardwareIdentifier>();
         try
         {
-            enumerator = UdevLibraryLoader.ResolveHandle(context);
-            UdevLibraryLoader.ReadIntAttribute(enumerator, "input");
-            UdevLibraryLoader.ReadIntSymbol(enumerator, "event*");
-            UdevLibraryLoader.CountDevices(enumerator);
-            for (IntPtr entry = UdevLibraryLoader.GetParentDevice(enumerator); entry != IntPtr.Zero; entry = UdevLibraryLoader.GetUdevContext(entry))
+            enumerator = UdevLibraryLoader.EnumerateNew(context);
+            UdevLibraryLoader.EnumerateAddMatchSubsystem(enumerator, "input");
+            UdevLibraryLoader.EnumerateAddMatchSysname(enumerator, "event*");
+            UdevLibraryLoader.EnumerateScanDevices(enumerator);
+            for (IntPtr entry = UdevLibraryLoader.EnumerateGetListEntry(enumerator); entry != IntPtr.Zero; entry = UdevLibraryLoader.ListEntryGetNext(entry))
             {
-                string path = (string)UdevLibraryLoader.GetDeviceTags(entry);
-                IntPtr device = UdevLibraryLoader.GetDeviceFromPath(context, path);
+                string path = (string)UdevLibraryLoader.ListEntryGetName(entry);
+                IntPtr device = UdevLibraryLoader.DeviceNewFromSyspath(context, path);
                 try
                 {
                     // A continue inside this try still runs the finally. A zero device is skipped
@@ -174,8 +174,8 @@ internal class LinuxGamepadWatcher : IDisposable
                     {
                         continue;
                     }
-                    IntPtr inputDevice = UdevLibraryLoader.GetNextDevice(device);
-                    if (inputDevice == IntPtr.Zero || !UdevLibraryLoader.GetDeviceSyspath(inputDevice).ToString().StartsWith("input"))
+                    IntPtr inputDevice = UdevLibraryLoader.DeviceGetParent(device);
+                    if (inputDevice == IntPtr.Zero || !UdevLibraryLoader.DeviceGetSysname(inputDevice).ToString().StartsWith("input"))
                     {
                         continue;
                     }
@@ -186,20 +186,20 @@ internal class LinuxGamepadWatcher : IDisposable
                     HardwareIdentifier item = new HardwareIdentifier();
                     IntPtr bluetoothDevice = UdevLibraryLoader.FindDevice(device, "bluetooth", "link");
                     item.IsSimulated = bluetoothDevice != IntPtr.Zero;
-                    item.DisplayName = (string)UdevLibraryLoader.GetDeviceNode(inputDevice);
-                    item.RevisionTag = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "name"));
+                    item.DisplayName = (string)UdevLibraryLoader.DeviceGetDevpath(inputDevice);
+                    item.RevisionTag = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "name"));
                     // A missing or non-hex property leaves the id at its default 0. For example,
                     // "054c" parses to 1356.
                     try
                     {
-                        item.ProductId = Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/product"), 16);
+                        item.ProductId = Convert.ToInt32((string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/product"), 16);
                     }
                     catch
                     {
                     }
                     try
                     {
-                        item.VendorId = Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/vendor"), 16);
+                        item.VendorId = Convert.ToInt32((string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/vendor"), 16);
                     }
                     catch
                     {
@@ -213,14 +213,14 @@ internal class LinuxGamepadWatcher : IDisposable
                     // The item is added before its remaining fields are set. The list holds the
                     // same reference, so the later assignments still show in it.
                     list.Add(item);
-                    item.LocationPath = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/bustype");
-                    item.IdentitySuffix = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "id/version");
+                    item.LocationPath = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/bustype");
+                    item.IdentitySuffix = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/version");
                     // Bluetooth devices take the adapter address and the device name. USB devices
                     // take manufacturer, product and serial. Anything else falls back to the name
                     // alone.
                     if (item.IsSimulated)
                     {
-                        item.ParentKey = (string)UdevLibraryLoader.GetDevicePropertyByName(bluetoothDevice, "address");
+                        item.ParentKey = (string)UdevLibraryLoader.DeviceGetSysattrValue(bluetoothDevice, "address");
                         item.InstanceKey = item.RevisionTag;
                     }
                     else
@@ -228,32 +228,32 @@ internal class LinuxGamepadWatcher : IDisposable
                         IntPtr usbDevice = UdevLibraryLoader.FindDevice(device, "usb", "usb_device");
                         if (usbDevice != IntPtr.Zero)
                         {
-                            item.Alias = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.GetDevicePropertyByName(usbDevice, "manufacturer"));
-                            item.InstanceKey = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.GetDevicePropertyByName(usbDevice, "product"));
-                            item.ScopeKey = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.GetDevicePropertyByName(usbDevice, "serial"));
+                            item.Alias = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "manufacturer"));
+                            item.InstanceKey = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "product"));
+                            item.ScopeKey = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "serial"));
                         }
                         else
                         {
                             item.InstanceKey = item.RevisionTag;
                         }
                     }
-                    item.Descriptor.ManufacturerName = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/abs");
-                    item.Descriptor.ProductName = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/ev");
-                    item.Descriptor.SerialText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/ff");
-                    item.Descriptor.RevisionText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/key");
-                    item.Descriptor.DescriptionText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/led");
-                    item.Descriptor.VendorLabel = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/msc");
-                    item.Descriptor.CategoryText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/rel");
-                    item.Descriptor.InterfaceText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/snd");
-                    item.Descriptor.DriverText = (string)UdevLibraryLoader.GetDevicePropertyByName(inputDevice, "capabilities/sw");
-                    item.ExtraLabel = (string)UdevLibraryLoader.GetDeviceNode(device);
-                    item.AuxiliaryKey = (string)UdevLibraryLoader.GetDeviceSyspath(device);
-                    item.ModelName = (string)UdevLibraryLoader.GetDeviceSysname(device);
-                    item.SerialNumber = (string)UdevLibraryLoader.GetDeviceDevnode(device);
-                    item.IdentityText = (string)UdevLibraryLoader.GetDeviceDevnode(device);
-                    item.FirmwareTag = (string)UdevLibraryLoader.GetDevicePropertyValue(device);
+                    item.Descriptor.ManufacturerName = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/abs");
+                    item.Descriptor.ProductName = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ev");
+                    item.Descriptor.SerialText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ff");
+                    item.Descriptor.RevisionText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/key");
+                    item.Descriptor.DescriptionText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/led");
+                    item.Descriptor.VendorLabel = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/msc");
+                    item.Descriptor.CategoryText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/rel");
+                    item.Descriptor.InterfaceText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/snd");
+                    item.Descriptor.DriverText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/sw");
+                    item.ExtraLabel = (string)UdevLibraryLoader.DeviceGetDevpath(device);
+                    item.AuxiliaryKey = (string)UdevLibraryLoader.DeviceGetSysname(device);
+                    item.ModelName = (string)UdevLibraryLoader.DeviceGetSyspath(device);
+                    item.SerialNumber = (string)UdevLibraryLoader.DeviceGetDevnode(device);
+                    item.IdentityText = (string)UdevLibraryLoader.DeviceGetDevnode(device);
+                    item.FirmwareTag = (string)UdevLibraryLoader.DeviceGetDevtype(device);
                     // HasOverride is true only when the major number equals exactly 1.
-                    item.HasOverride = UdevLibraryLoader.GetDeviceMajorNumber(device) == 1;
+                    item.HasOverride = UdevLibraryLoader.DeviceGetIsInitialized(device) == 1;
                     // ComputeIdentity runs last, after every field has been filled.
                     item.ComputeIdentity();
                 }
@@ -261,7 +261,7 @@ internal class LinuxGamepadWatcher : IDisposable
                 {
                     if (device != IntPtr.Zero)
                     {
-                        UdevLibraryLoader.RetainDevice(device);
+                        UdevLibraryLoader.DeviceUnref(device);
                     }
                 }
             }
@@ -273,7 +273,7 @@ internal class LinuxGamepadWatcher : IDisposable
         {
             if (enumerator != IntPtr.Zero)
             {
-                UdevLibraryLoader.FlushLibrary(enumerator);
+                UdevLibraryLoader.EnumerateUnref(enumerator);
             }
         }
         UpdateDevices(list);
@@ -376,7 +376,7 @@ internal class LinuxGamepadWatcher : IDisposable
         // Only indices 0 through 31 are probed. A node numbered 32 or higher does not count here.
         for (int i = 0; i < 32; i++)
         {
-            string text = (string)UdevLibraryLoader.GetDevicePropertyByName(device, "js" + i + "/dev");
+            string text = (string)UdevLibraryLoader.DeviceGetSysattrValue(device, "js" + i + "/dev");
             if (!string.IsNullOrEmpty(text))
             {
                 return true;
@@ -384,8 +384,8 @@ internal class LinuxGamepadWatcher : IDisposable
         }
         try
         {
-            ushort vendor = (ushort)Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(device, "id/vendor"), 16);
-            ushort product = (ushort)Convert.ToInt32((string)UdevLibraryLoader.GetDevicePropertyByName(device, "id/product"), 16);
+            ushort vendor = (ushort)Convert.ToInt32((string)UdevLibraryLoader.DeviceGetSysattrValue(device, "id/vendor"), 16);
+            ushort product = (ushort)Convert.ToInt32((string)UdevLibraryLoader.DeviceGetSysattrValue(device, "id/product"), 16);
             return DeviceFilter.IsSupportedDevice(vendor, product);
         }
         catch
@@ -400,7 +400,7 @@ internal class LinuxGamepadWatcher : IDisposable
     /// </summary>
     private static bool HasJoystickProperty(IntPtr device)
     {
-        string text = (string)UdevLibraryLoader.GetDeviceSysattr(device, "ID_INPUT_JOYSTICK");
+        string text = (string)UdevLibraryLoader.DeviceGetPropertyValue(device, "ID_INPUT_JOYSTICK");
         if (string.IsNullOrEmpty(text))
         {
             return false;
@@ -448,17 +448,17 @@ internal class LinuxGamepadWatcher : IDisposable
                 {
                     break;
                 }
-                IntPtr intPtr = UdevLibraryLoader.GetParentContext(monitorPtr);
+                IntPtr intPtr = UdevLibraryLoader.MonitorReceiveDevice(monitorPtr);
                 if (intPtr == IntPtr.Zero)
                 {
                     break;
                 }
-                _ = (string)UdevLibraryLoader.GetDeviceParent(intPtr);
-                DeviceEndpoint item = new DeviceEndpoint((string)UdevLibraryLoader.GetDeviceDevnode(intPtr), (string)UdevLibraryLoader.GetSubsystemName(intPtr), (string)UdevLibraryLoader.GetDevicePropertyValue(intPtr), (string)UdevLibraryLoader.GetDeviceParent(intPtr));
+                _ = (string)UdevLibraryLoader.DeviceGetAction(intPtr);
+                DeviceEndpoint item = new DeviceEndpoint((string)UdevLibraryLoader.DeviceGetDevnode(intPtr), (string)UdevLibraryLoader.DeviceGetSubsystem(intPtr), (string)UdevLibraryLoader.DeviceGetDevtype(intPtr), (string)UdevLibraryLoader.DeviceGetAction(intPtr));
                 pendingEvents.Enqueue(item);
                 // Each received device is released once its strings have been copied into the
                 // endpoint.
-                UdevLibraryLoader.RetainDevice(intPtr);
+                UdevLibraryLoader.DeviceUnref(intPtr);
             }
         }
     }
@@ -518,7 +518,7 @@ internal class LinuxGamepadWatcher : IDisposable
         StopThread(true);
         if (udevContext != IntPtr.Zero)
         {
-            UdevLibraryLoader.CloseLibrary(udevContext);
+            UdevLibraryLoader.UdevUnref(udevContext);
         }
         disposed = true;
     }

@@ -28,28 +28,28 @@ internal static class UdevLibraryLoader {
 		binding = UdevBinding.None;
 		try {
 			// The handle only proves the library can be loaded. It is closed at once, and callers
-			// open their own through LoadLibrary.
-			IntPtr udev = NativeUdevApi.LoadLibrary();
+			// open their own through UdevNew.
+			IntPtr udev = NativeUdevApi.UdevNew();
 			if (udev != IntPtr.Zero) {
-				NativeUdevApi.CloseLibrary(udev);
+				NativeUdevApi.UdevUnref(udev);
 			}
 			binding = UdevBinding.Native;
 			return;
 		} catch {
 		}
 		try {
-			IntPtr udev2 = FallbackUdevApi.LoadLibrary();
+			IntPtr udev2 = FallbackUdevApi.UdevNew();
 			if (udev2 != IntPtr.Zero) {
-				FallbackUdevApi.CloseLibrary(udev2);
+				FallbackUdevApi.UdevUnref(udev2);
 			}
 			binding = UdevBinding.Fallback;
 			return;
 		} catch {
 		}
 		try {
-			IntPtr udev3 = LegacyUdevApi.LoadLibrary();
+			IntPtr udev3 = LegacyUdevApi.UdevNew();
 			if (udev3 != IntPtr.Zero) {
-				LegacyUdevApi.CloseLibrary(udev3);
+				LegacyUdevApi.UdevUnref(udev3);
 			}
 			binding = UdevBinding.Legacy;
 			return;
@@ -61,19 +61,19 @@ internal static class UdevLibraryLoader {
 	}
 
 	/// <summary>
-	/// Does nothing when no binding was found, so closing a zero handle from LoadLibrary is
+	/// Does nothing when no binding was found, so closing a zero handle from UdevNew is
 	/// harmless here.
 	/// </summary>
-	public static void CloseLibrary(IntPtr handle) {
+	public static void UdevUnref(IntPtr handle) {
 		switch (binding) {
 		case UdevBinding.Native:
-			NativeUdevApi.CloseLibrary(handle);
+			NativeUdevApi.UdevUnref(handle);
 			break;
 		case UdevBinding.Legacy:
-			LegacyUdevApi.CloseLibrary(handle);
+			LegacyUdevApi.UdevUnref(handle);
 			break;
 		case UdevBinding.Fallback:
-			FallbackUdevApi.CloseLibrary(handle);
+			FallbackUdevApi.UdevUnref(handle);
 			break;
 		}
 	}
@@ -82,56 +82,56 @@ internal static class UdevLibraryLoader {
 	/// Returns IntPtr.Zero when no binding was found. Callers must check for this before passing
 	/// the handle to the other methods.
 	/// </summary>
-	public static IntPtr LoadLibrary() {
+	public static IntPtr UdevNew() {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.LoadLibrary();
+					return FallbackUdevApi.UdevNew();
 				}
 			}
 			else {
-				return LegacyUdevApi.LoadLibrary();
+				return LegacyUdevApi.UdevNew();
 			}
 		}
 		else {
-			return NativeUdevApi.LoadLibrary();
+			return NativeUdevApi.UdevNew();
 		}
 		return IntPtr.Zero;
 	}
 
-	public static void FlushLibrary(IntPtr handle) {
+	public static void EnumerateUnref(IntPtr handle) {
 		switch (binding) {
 		case UdevBinding.Native:
-			NativeUdevApi.FlushLibrary(handle);
+			NativeUdevApi.EnumerateUnref(handle);
 			break;
 		case UdevBinding.Legacy:
-			LegacyUdevApi.FlushLibrary(handle);
+			LegacyUdevApi.EnumerateUnref(handle);
 			break;
 		case UdevBinding.Fallback:
-			FallbackUdevApi.FlushLibrary(handle);
+			FallbackUdevApi.EnumerateUnref(handle);
 			break;
 		}
 	}
 
-	public static IntPtr ResolveHandle(IntPtr handle) {
+	public static IntPtr EnumerateNew(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.ResolveHandle(handle);
+					return FallbackUdevApi.EnumerateNew(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.ResolveHandle(handle);
+				return LegacyUdevApi.EnumerateNew(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.ResolveHandle(handle);
+			return NativeUdevApi.EnumerateNew(handle);
 		}
 		return IntPtr.Zero;
 	}
@@ -140,35 +140,35 @@ internal static class UdevLibraryLoader {
 	/// Returns -1 when no binding was found. That value cannot be told apart from a -1 returned by
 	/// the binding itself.
 	/// </summary>
-	public static int ReadIntAttribute(IntPtr handle, string attributeName) {
+	public static int EnumerateAddMatchSubsystem(IntPtr handle, string subsystem) {
 		switch (binding) {
 		case UdevBinding.Native:
-			return NativeUdevApi.ReadIntAttribute(handle, attributeName);
+			return NativeUdevApi.EnumerateAddMatchSubsystem(handle, subsystem);
 		case UdevBinding.Legacy:
-			return LegacyUdevApi.ReadIntAttribute(handle, attributeName);
+			return LegacyUdevApi.EnumerateAddMatchSubsystem(handle, subsystem);
 		case UdevBinding.Fallback:
-			return FallbackUdevApi.ReadIntAttribute(handle, attributeName);
+			return FallbackUdevApi.EnumerateAddMatchSubsystem(handle, subsystem);
 		default:
 			return -1;
 		}
 	}
 
-	public static int ReadIntSymbol(IntPtr handle, string symbolName) {
+	public static int EnumerateAddMatchSysname(IntPtr handle, string sysname) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.ReadIntSymbol(handle, symbolName);
+					return FallbackUdevApi.EnumerateAddMatchSysname(handle, sysname);
 				}
 			}
 			else {
-				return LegacyUdevApi.ReadIntSymbol(handle, symbolName);
+				return LegacyUdevApi.EnumerateAddMatchSysname(handle, sysname);
 			}
 		}
 		else {
-			return NativeUdevApi.ReadIntSymbol(handle, symbolName);
+			return NativeUdevApi.EnumerateAddMatchSysname(handle, sysname);
 		}
 		return -1;
 	}
@@ -176,41 +176,41 @@ internal static class UdevLibraryLoader {
 	/// <summary>
 	/// Returns -1 without a binding, so callers must not use the result directly as a count.
 	/// </summary>
-	public static int CountDevices(IntPtr handle) {
+	public static int EnumerateScanDevices(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.CountDevices(handle);
+					return FallbackUdevApi.EnumerateScanDevices(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.CountDevices(handle);
+				return LegacyUdevApi.EnumerateScanDevices(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.CountDevices(handle);
+			return NativeUdevApi.EnumerateScanDevices(handle);
 		}
 		return -1;
 	}
 
 	/// <summary>
-	/// Returns IntPtr.Zero without a binding, the same result as a device that has no parent.
+	/// Returns IntPtr.Zero without a binding, the same result as an empty list.
 	/// </summary>
-	public static IntPtr GetParentDevice(IntPtr handle) {
+	public static IntPtr EnumerateGetListEntry(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current == UdevBinding.Legacy) {
-				return LegacyUdevApi.GetParentDevice(handle);
+				return LegacyUdevApi.EnumerateGetListEntry(handle);
 			}
 			if (current == UdevBinding.Fallback) {
-				return FallbackUdevApi.GetParentDevice(handle);
+				return FallbackUdevApi.EnumerateGetListEntry(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetParentDevice(handle);
+			return NativeUdevApi.EnumerateGetListEntry(handle);
 		}
 		return IntPtr.Zero;
 	}
@@ -218,69 +218,68 @@ internal static class UdevLibraryLoader {
 	/// <summary>
 	/// Does nothing without a binding.
 	/// </summary>
-	public static void RetainDevice(IntPtr handle) {
+	public static void DeviceUnref(IntPtr handle) {
 		switch (binding) {
 		case UdevBinding.Native:
-			NativeUdevApi.RetainDevice(handle);
+			NativeUdevApi.DeviceUnref(handle);
 			break;
 		case UdevBinding.Legacy:
-			LegacyUdevApi.RetainDevice(handle);
+			LegacyUdevApi.DeviceUnref(handle);
 			break;
 		case UdevBinding.Fallback:
-			FallbackUdevApi.RetainDevice(handle);
+			FallbackUdevApi.DeviceUnref(handle);
 			break;
 		}
 	}
 
-	public static IntPtr GetDeviceFromPath(IntPtr handle, string path) {
+	public static IntPtr DeviceNewFromSyspath(IntPtr handle, string syspath) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetDeviceFromPath(handle, path);
+					return FallbackUdevApi.DeviceNewFromSyspath(handle, syspath);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetDeviceFromPath(handle, path);
+				return LegacyUdevApi.DeviceNewFromSyspath(handle, syspath);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceFromPath(handle, path);
+			return NativeUdevApi.DeviceNewFromSyspath(handle, syspath);
 		}
 		return IntPtr.Zero;
 	}
 
-	public static IntPtr GetNextDevice(IntPtr handle) {
+	public static IntPtr DeviceGetParent(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current == UdevBinding.Legacy) {
-				return LegacyUdevApi.GetNextDevice(handle);
+				return LegacyUdevApi.DeviceGetParent(handle);
 			}
 			if (current == UdevBinding.Fallback) {
-				return FallbackUdevApi.GetNextDevice(handle);
+				return FallbackUdevApi.DeviceGetParent(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetNextDevice(handle);
+			return NativeUdevApi.DeviceGetParent(handle);
 		}
 		return IntPtr.Zero;
 	}
 
-	public static IntPtr FindDevice(IntPtr enumerator, string subsystem, string propertyValue) {
-		return FindDeviceInternal(enumerator, subsystem, propertyValue);
+	public static IntPtr FindDevice(IntPtr child, string subsystem, string devtype) {
+		return FindDeviceInternal(child, subsystem, devtype);
 	}
 
 	/// <summary>
-	/// Walks the devices that follow the enumerator and returns the first one whose subsystem
-	/// matches, ignoring case. If propertyValue is also given, that device's property value must
-	/// match too, again ignoring case.
+	/// Walks the parents of the child and returns the first one whose subsystem matches, ignoring
+	/// case. If devtype is also given, that parent's devtype must match too, again ignoring case.
 	/// </summary>
-	private static IntPtr FindDeviceInternal(IntPtr enumerator, string subsystem, string propertyValue) {
-		// A zero enumerator returns IntPtr.Zero before the subsystem check. A zero enumerator with
+	private static IntPtr FindDeviceInternal(IntPtr child, string subsystem, string devtype) {
+		// A zero child returns IntPtr.Zero before the subsystem check. A zero child with
 		// a blank subsystem therefore does not throw.
-		if (enumerator == IntPtr.Zero) {
+		if (child == IntPtr.Zero) {
 			return IntPtr.Zero;
 		}
 		// This is the only exception that leaves this method. The check runs outside the try
@@ -289,26 +288,26 @@ internal static class UdevLibraryLoader {
 			throw new ArgumentNullException("subsystem cannot be blank.");
 		}
 		try {
-			IntPtr device = enumerator;
-			// The enumerator itself is never tested. Testing starts with the first device returned
-			// by GetNextDevice, and the loop stops when that call returns IntPtr.Zero.
-			while ((device = GetNextDevice(device)) != IntPtr.Zero) {
+			IntPtr device = child;
+			// The child itself is never tested. Testing starts with the first device returned
+			// by DeviceGetParent, and the loop stops when that call returns IntPtr.Zero.
+			while ((device = DeviceGetParent(device)) != IntPtr.Zero) {
 				// An exception while reading one device skips only that device, and the walk moves
 				// on to the next.
 				try {
 					// Relies on the explicit conversion from NativeUtf8String to string. A device
 					// with no subsystem gives an empty or null result and is skipped.
-					string deviceSubsystem = (string)GetSubsystemName(device);
+					string deviceSubsystem = (string)DeviceGetSubsystem(device);
 					if (!string.IsNullOrEmpty(deviceSubsystem) && subsystem.Equals(deviceSubsystem, StringComparison.OrdinalIgnoreCase)) {
-						// A null or empty propertyValue means "any value", so the first device in
+						// A null or empty devtype means "any value", so the first device in
 						// the subsystem is returned.
-						if (string.IsNullOrEmpty(propertyValue)) {
+						if (string.IsNullOrEmpty(devtype)) {
 							return device;
 						}
-						string deviceValue = (string)GetDevicePropertyValue(device);
-						// The comparison is called on propertyValue, so a null value read from the
+						string deviceValue = (string)DeviceGetDevtype(device);
+						// The comparison is called on devtype, so a null value read from the
 						// device simply fails to match instead of throwing.
-						if (propertyValue.Equals(deviceValue, StringComparison.OrdinalIgnoreCase)) {
+						if (devtype.Equals(deviceValue, StringComparison.OrdinalIgnoreCase)) {
 							return device;
 						}
 					}
@@ -322,76 +321,76 @@ internal static class UdevLibraryLoader {
 		return IntPtr.Zero;
 	}
 
-	public static NativeUtf8String GetSubsystemName(IntPtr handle) {
+	public static NativeUtf8String DeviceGetSubsystem(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetSubsystemName(handle);
+					return FallbackUdevApi.DeviceGetSubsystem(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetSubsystemName(handle);
+				return LegacyUdevApi.DeviceGetSubsystem(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetSubsystemName(handle);
+			return NativeUdevApi.DeviceGetSubsystem(handle);
 		}
 		return default(NativeUtf8String);
 	}
 
-	public static NativeUtf8String GetDevicePropertyValue(IntPtr handle) {
+	public static NativeUtf8String DeviceGetDevtype(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetDevicePropertyValue(handle);
+					return FallbackUdevApi.DeviceGetDevtype(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetDevicePropertyValue(handle);
+				return LegacyUdevApi.DeviceGetDevtype(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDevicePropertyValue(handle);
+			return NativeUdevApi.DeviceGetDevtype(handle);
 		}
 		return default(NativeUtf8String);
 	}
 
-	public static NativeUtf8String GetDeviceNode(IntPtr handle) {
+	public static NativeUtf8String DeviceGetDevpath(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current == UdevBinding.Fallback) {
-					return FallbackUdevApi.GetDeviceNode(handle);
+					return FallbackUdevApi.DeviceGetDevpath(handle);
 				}
 				return default(NativeUtf8String);
 			}
 			else {
-				return LegacyUdevApi.GetDeviceNode(handle);
+				return LegacyUdevApi.DeviceGetDevpath(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceNode(handle);
+			return NativeUdevApi.DeviceGetDevpath(handle);
 		}
 	}
 
-	public static NativeUtf8String GetDeviceSyspath(IntPtr handle) {
+	public static NativeUtf8String DeviceGetSysname(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current == UdevBinding.Legacy) {
-				return LegacyUdevApi.GetDeviceSyspath(handle);
+				return LegacyUdevApi.DeviceGetSysname(handle);
 			}
 			if (current == UdevBinding.Fallback) {
-				return FallbackUdevApi.GetDeviceSyspath(handle);
+				return FallbackUdevApi.DeviceGetSysname(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceSyspath(handle);
+			return NativeUdevApi.DeviceGetSysname(handle);
 		}
 		return default(NativeUtf8String);
 	}
@@ -399,241 +398,241 @@ internal static class UdevLibraryLoader {
 	/// <summary>
 	/// result stays at its default and is returned only when no binding matched.
 	/// </summary>
-	public static NativeUtf8String GetDeviceSysname(IntPtr handle) {
+	public static NativeUtf8String DeviceGetSyspath(IntPtr handle) {
 		NativeUtf8String result = default(NativeUtf8String);
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current == UdevBinding.Legacy) {
-				return LegacyUdevApi.GetDeviceSysname(handle);
+				return LegacyUdevApi.DeviceGetSyspath(handle);
 			}
 			if (current == UdevBinding.Fallback) {
-				return FallbackUdevApi.GetDeviceSysname(handle);
+				return FallbackUdevApi.DeviceGetSyspath(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceSysname(handle);
+			return NativeUdevApi.DeviceGetSyspath(handle);
 		}
 		return result;
 	}
 
-	public static NativeUtf8String GetDeviceDevnode(IntPtr handle) {
+	public static NativeUtf8String DeviceGetDevnode(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetDeviceDevnode(handle);
+					return FallbackUdevApi.DeviceGetDevnode(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetDeviceDevnode(handle);
+				return LegacyUdevApi.DeviceGetDevnode(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceDevnode(handle);
+			return NativeUdevApi.DeviceGetDevnode(handle);
 		}
 		return default(NativeUtf8String);
 	}
 
 	/// <summary>
-	/// Major, minor and devnum all return -1 without a binding, because none of them have a native
-	/// result that marks "absent".
+	/// DeviceGetIsInitialized, MonitorEnableReceiving and MonitorGetFd all return -1 without a
+	/// binding, because none of them have a native result that marks "absent".
 	/// </summary>
-	public static int GetDeviceMajorNumber(IntPtr handle) {
+	public static int DeviceGetIsInitialized(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetDeviceMajorNumber(handle);
+					return FallbackUdevApi.DeviceGetIsInitialized(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetDeviceMajorNumber(handle);
+				return LegacyUdevApi.DeviceGetIsInitialized(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceMajorNumber(handle);
+			return NativeUdevApi.DeviceGetIsInitialized(handle);
 		}
 		return -1;
-	}
-
-	/// <summary>
-	/// Returns default(NativeUtf8String) without a binding, the same result as a missing attribute.
-	/// </summary>
-	public static NativeUtf8String GetDeviceSysattr(IntPtr handle, string sysattr) {
-		NativeUtf8String result = default(NativeUtf8String);
-		UdevBinding current = binding;
-		if (current != UdevBinding.Native) {
-			if (current == UdevBinding.Legacy) {
-				return LegacyUdevApi.GetDeviceSysattr(handle, sysattr);
-			}
-			if (current == UdevBinding.Fallback) {
-				return FallbackUdevApi.GetDeviceSysattr(handle, sysattr);
-			}
-		}
-		else {
-			return NativeUdevApi.GetDeviceSysattr(handle, sysattr);
-		}
-		return result;
-	}
-
-	/// <summary>
-	/// Returns a NativeUtf8String rather than a device pointer. GetParentDevice is the call that
-	/// returns the parent device.
-	/// </summary>
-	public static NativeUtf8String GetDeviceParent(IntPtr handle) {
-		UdevBinding current = binding;
-		if (current != UdevBinding.Native) {
-			if (current != UdevBinding.Legacy) {
-				if (current == UdevBinding.Fallback) {
-					return FallbackUdevApi.GetDeviceParent(handle);
-				}
-				return default(NativeUtf8String);
-			}
-			else {
-				return LegacyUdevApi.GetDeviceParent(handle);
-			}
-		}
-		else {
-			return NativeUdevApi.GetDeviceParent(handle);
-		}
 	}
 
 	/// <summary>
 	/// Returns default(NativeUtf8String) without a binding, the same result as a missing property.
 	/// </summary>
-	public static NativeUtf8String GetDevicePropertyByName(IntPtr handle, string propertyName) {
-		UdevBinding current = binding;
-		if (current != UdevBinding.Native) {
-			if (current == UdevBinding.Legacy) {
-				return LegacyUdevApi.GetDevicePropertyByName(handle, propertyName);
-			}
-			if (current == UdevBinding.Fallback) {
-				return FallbackUdevApi.GetDevicePropertyByName(handle, propertyName);
-			}
-		}
-		else {
-			return NativeUdevApi.GetDevicePropertyByName(handle, propertyName);
-		}
-		return default(NativeUtf8String);
-	}
-
-	public static IntPtr GetUdevContext(IntPtr handle) {
-		UdevBinding current = binding;
-		if (current != UdevBinding.Native) {
-			if (current != UdevBinding.Legacy) {
-				if (current != UdevBinding.Fallback) {
-				}
-				else {
-					return FallbackUdevApi.GetUdevContext(handle);
-				}
-			}
-			else {
-				return LegacyUdevApi.GetUdevContext(handle);
-			}
-		}
-		else {
-			return NativeUdevApi.GetUdevContext(handle);
-		}
-		return IntPtr.Zero;
-	}
-
-	public static NativeUtf8String GetDeviceTags(IntPtr handle) {
+	public static NativeUtf8String DeviceGetPropertyValue(IntPtr handle, string key) {
 		NativeUtf8String result = default(NativeUtf8String);
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current == UdevBinding.Legacy) {
-				return LegacyUdevApi.GetDeviceTags(handle);
+				return LegacyUdevApi.DeviceGetPropertyValue(handle, key);
 			}
 			if (current == UdevBinding.Fallback) {
-				return FallbackUdevApi.GetDeviceTags(handle);
+				return FallbackUdevApi.DeviceGetPropertyValue(handle, key);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceTags(handle);
+			return NativeUdevApi.DeviceGetPropertyValue(handle, key);
 		}
 		return result;
 	}
 
-	public static IntPtr GetDeviceLink(IntPtr handle, string linkName) {
+	/// <summary>
+	/// Returns a NativeUtf8String rather than a device pointer. DeviceGetParent is the call that
+	/// returns the parent device.
+	/// </summary>
+	public static NativeUtf8String DeviceGetAction(IntPtr handle) {
+		UdevBinding current = binding;
+		if (current != UdevBinding.Native) {
+			if (current != UdevBinding.Legacy) {
+				if (current == UdevBinding.Fallback) {
+					return FallbackUdevApi.DeviceGetAction(handle);
+				}
+				return default(NativeUtf8String);
+			}
+			else {
+				return LegacyUdevApi.DeviceGetAction(handle);
+			}
+		}
+		else {
+			return NativeUdevApi.DeviceGetAction(handle);
+		}
+	}
+
+	/// <summary>
+	/// Returns default(NativeUtf8String) without a binding, the same result as a missing attribute.
+	/// </summary>
+	public static NativeUtf8String DeviceGetSysattrValue(IntPtr handle, string sysattr) {
+		UdevBinding current = binding;
+		if (current != UdevBinding.Native) {
+			if (current == UdevBinding.Legacy) {
+				return LegacyUdevApi.DeviceGetSysattrValue(handle, sysattr);
+			}
+			if (current == UdevBinding.Fallback) {
+				return FallbackUdevApi.DeviceGetSysattrValue(handle, sysattr);
+			}
+		}
+		else {
+			return NativeUdevApi.DeviceGetSysattrValue(handle, sysattr);
+		}
+		return default(NativeUtf8String);
+	}
+
+	public static IntPtr ListEntryGetNext(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetDeviceLink(handle, linkName);
+					return FallbackUdevApi.ListEntryGetNext(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetDeviceLink(handle, linkName);
+				return LegacyUdevApi.ListEntryGetNext(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceLink(handle, linkName);
+			return NativeUdevApi.ListEntryGetNext(handle);
 		}
 		return IntPtr.Zero;
 	}
 
-	public static int GetDeviceMinorNumber(IntPtr handle) {
+	public static NativeUtf8String ListEntryGetName(IntPtr handle) {
+		NativeUtf8String result = default(NativeUtf8String);
+		UdevBinding current = binding;
+		if (current != UdevBinding.Native) {
+			if (current == UdevBinding.Legacy) {
+				return LegacyUdevApi.ListEntryGetName(handle);
+			}
+			if (current == UdevBinding.Fallback) {
+				return FallbackUdevApi.ListEntryGetName(handle);
+			}
+		}
+		else {
+			return NativeUdevApi.ListEntryGetName(handle);
+		}
+		return result;
+	}
+
+	public static IntPtr MonitorNewFromNetlink(IntPtr handle, string name) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetDeviceMinorNumber(handle);
+					return FallbackUdevApi.MonitorNewFromNetlink(handle, name);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetDeviceMinorNumber(handle);
+				return LegacyUdevApi.MonitorNewFromNetlink(handle, name);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceMinorNumber(handle);
+			return NativeUdevApi.MonitorNewFromNetlink(handle, name);
+		}
+		return IntPtr.Zero;
+	}
+
+	public static int MonitorEnableReceiving(IntPtr handle) {
+		UdevBinding current = binding;
+		if (current != UdevBinding.Native) {
+			if (current != UdevBinding.Legacy) {
+				if (current != UdevBinding.Fallback) {
+				}
+				else {
+					return FallbackUdevApi.MonitorEnableReceiving(handle);
+				}
+			}
+			else {
+				return LegacyUdevApi.MonitorEnableReceiving(handle);
+			}
+		}
+		else {
+			return NativeUdevApi.MonitorEnableReceiving(handle);
 		}
 		return -1;
 	}
 
-	public static int GetDeviceDevnum(IntPtr handle) {
+	public static int MonitorGetFd(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetDeviceDevnum(handle);
+					return FallbackUdevApi.MonitorGetFd(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetDeviceDevnum(handle);
+				return LegacyUdevApi.MonitorGetFd(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetDeviceDevnum(handle);
+			return NativeUdevApi.MonitorGetFd(handle);
 		}
 		return -1;
 	}
 
-	public static IntPtr GetParentContext(IntPtr handle) {
+	public static IntPtr MonitorReceiveDevice(IntPtr handle) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.GetParentContext(handle);
+					return FallbackUdevApi.MonitorReceiveDevice(handle);
 				}
 			}
 			else {
-				return LegacyUdevApi.GetParentContext(handle);
+				return LegacyUdevApi.MonitorReceiveDevice(handle);
 			}
 		}
 		else {
-			return NativeUdevApi.GetParentContext(handle);
+			return NativeUdevApi.MonitorReceiveDevice(handle);
 		}
 		return IntPtr.Zero;
 	}
@@ -642,22 +641,22 @@ internal static class UdevLibraryLoader {
 	/// Returns -1 without a binding. Any other result is whatever status code the chosen binding
 	/// returns.
 	/// </summary>
-	public static int SetDeviceSysattr(IntPtr handle, string sysattr, string value) {
+	public static int MonitorFilterAddMatchSubsystemDevtype(IntPtr handle, string subsystem, string devtype) {
 		UdevBinding current = binding;
 		if (current != UdevBinding.Native) {
 			if (current != UdevBinding.Legacy) {
 				if (current != UdevBinding.Fallback) {
 				}
 				else {
-					return FallbackUdevApi.SetDeviceSysattr(handle, sysattr, value);
+					return FallbackUdevApi.MonitorFilterAddMatchSubsystemDevtype(handle, subsystem, devtype);
 				}
 			}
 			else {
-				return LegacyUdevApi.SetDeviceSysattr(handle, sysattr, value);
+				return LegacyUdevApi.MonitorFilterAddMatchSubsystemDevtype(handle, subsystem, devtype);
 			}
 		}
 		else {
-			return NativeUdevApi.SetDeviceSysattr(handle, sysattr, value);
+			return NativeUdevApi.MonitorFilterAddMatchSubsystemDevtype(handle, subsystem, devtype);
 		}
 		return -1;
 	}
