@@ -4,84 +4,84 @@ internal class HardwareIdentifier
 {
 	public class HardwareStrings
 	{
-		public string ManufacturerName;
+		public string Abs;
 
-		public string ProductName;
+		public string Ev;
 
-		public string SerialText;
+		public string Ff;
 
-		public string RevisionText;
+		public string Key;
 
-		public string DescriptionText;
+		public string Led;
 
-		public string VendorLabel;
+		public string Msc;
 
-		public string CategoryText;
+		public string Rel;
 
-		public string InterfaceText;
+		public string Snd;
 
-		public string DriverText;
+		public string Sw;
 	}
 
-	public string DisplayName;
+	public string InputDevpath;
 
-	public readonly HardwareIdentifier.HardwareStrings Descriptor;
+	public readonly HardwareIdentifier.HardwareStrings Capabilities;
 
 	public readonly FeatureOptions Bindings;
 
-	public string ExtraLabel;
+	public string Devpath;
 
-	public string IdentitySuffix;
+	public string Version;
 
-	public string ModelName;
+	public string Syspath;
 
-	public string SerialNumber;
+	public string Devnode;
 
-	public string IdentityText;
+	public string Path;
 
-	public string FirmwareTag;
+	public string Devtype;
 
-	public string RevisionTag;
+	public string Name;
 
-	public bool HasOverride;
+	public bool IsInitialized;
 
-	public bool IsSimulated;
+	public bool IsBluetooth;
 
-	public string LocationPath;
+	public string Bustype;
 
-	public string ParentKey;
+	public string BluetoothAddress;
 
-	public string AuxiliaryKey;
+	public string Sysname;
 
 	public int ProductId;
 
 	public int VendorId;
 
-	public string Alias;
+	public string Manufacturer;
 
-	public string InstanceKey;
+	public string ProductName;
 
-	public string ScopeKey;
+	public string Serial;
 
-	public Rewired.PidVid HidIdentity;
+	public Rewired.PidVid PidVid;
 
-	public Guid HashedId;
+	public Guid DeviceGuid;
 
 	public HardwareIdentifier()
 	{
-		Descriptor = new HardwareIdentifier.HardwareStrings();
+		Capabilities = new HardwareIdentifier.HardwareStrings();
 		Bindings = new FeatureOptions();
 	}
 
 	public void ComputeIdentity()
 	{
-		HidIdentity = new Rewired.PidVid((ushort)VendorId, (ushort)ProductId);
-		// HashedId depends only on IdentityText, so records that share that text get the same ID.
-		HashedId = Rewired.Utils.MiscTools.CreateGuidHashSHA1(IdentityText);
+		PidVid = new Rewired.PidVid((ushort)VendorId, (ushort)ProductId);
+		// DeviceGuid depends only on Path, so records that share that path get the same ID.
+		DeviceGuid = Rewired.Utils.MiscTools.CreateGuidHashSHA1(Path);
 	}
 
 	/// <summary>
-	/// Every listed field must match. DisplayName, serial and location are not compared.
+	/// Every listed field must match. InputDevpath, Serial and Bustype are not compared.
 	/// </summary>
 	public bool IsSameDevice(HardwareIdentifier other)
 	{
@@ -97,15 +97,15 @@ internal class HardwareIdentifier
 		{
 			return false;
 		}
-		if (InstanceKey != other.InstanceKey)
+		if (ProductName != other.ProductName)
 		{
 			return false;
 		}
-		if (IsSimulated != other.IsSimulated)
+		if (IsBluetooth != other.IsBluetooth)
 		{
 			return false;
 		}
-		if (IdentityText != other.IdentityText)
+		if (Path != other.Path)
 		{
 			return false;
 		}

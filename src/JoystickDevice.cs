@@ -25,13 +25,13 @@ internal abstract class JoystickDevice : HardwareJoystick, IDisposable {
 
 	protected bool IsDeviceOpen { get { return fileDescriptor >= 0; } }
 
-	public Guid DeviceGuid { get { return identifier.HashedId; } }
+	public Guid DeviceGuid { get { return identifier.DeviceGuid; } }
 
-	public string ProductName { get { return identifier.InstanceKey; } }
+	public string ProductName { get { return identifier.ProductName; } }
 
-	public string SystemDeviceName { get { return identifier.RevisionTag; } }
+	public string SystemDeviceName { get { return identifier.Name; } }
 
-	public PidVid PidVid { get { return identifier.HidIdentity; } }
+	public PidVid PidVid { get { return identifier.PidVid; } }
 
 	public int ProductId { get { return identifier.ProductId; } }
 
@@ -39,7 +39,7 @@ internal abstract class JoystickDevice : HardwareJoystick, IDisposable {
 
 	public abstract JoystickKind InputSourceType { get; }
 
-	public bool IsBluetoothDevice { get { return identifier.IsSimulated; } }
+	public bool IsBluetoothDevice { get { return identifier.IsBluetooth; } }
 
 	public bool SupportsVibration { get { return supportsVibration; } }
 
@@ -53,7 +53,7 @@ internal abstract class JoystickDevice : HardwareJoystick, IDisposable {
 		productId = identifier.ProductId;
 		// The version is udev's hex text, e.g. "0111" gives 273; a missing one leaves 0.
 		try {
-			productVersion = Convert.ToInt32(identifier.IdentitySuffix, 16);
+			productVersion = Convert.ToInt32(identifier.Version, 16);
 		} catch {
 		}
 		Open();
@@ -85,9 +85,9 @@ internal abstract class JoystickDevice : HardwareJoystick, IDisposable {
 	}
 
 	private void Open() {
-		fileDescriptor = LibC.Open(identifier.IdentityText, LibC.O_RDWR | LibC.O_NONBLOCK);
+		fileDescriptor = LibC.Open(identifier.Path, LibC.O_RDWR | LibC.O_NONBLOCK);
 		// Without write access the device is still read; only force feedback is lost.
-		if(fileDescriptor < 0) fileDescriptor = LibC.Open(identifier.IdentityText, LibC.O_RDONLY | LibC.O_NONBLOCK);
+		if(fileDescriptor < 0) fileDescriptor = LibC.Open(identifier.Path, LibC.O_RDONLY | LibC.O_NONBLOCK);
 	}
 
 	private void Close() {

@@ -185,9 +185,9 @@ internal class LinuxGamepadWatcher : IDisposable
                     }
                     HardwareIdentifier item = new HardwareIdentifier();
                     IntPtr bluetoothDevice = UdevLibraryLoader.FindDevice(device, "bluetooth", "link");
-                    item.IsSimulated = bluetoothDevice != IntPtr.Zero;
-                    item.DisplayName = (string)UdevLibraryLoader.DeviceGetDevpath(inputDevice);
-                    item.RevisionTag = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "name"));
+                    item.IsBluetooth = bluetoothDevice != IntPtr.Zero;
+                    item.InputDevpath = (string)UdevLibraryLoader.DeviceGetDevpath(inputDevice);
+                    item.Name = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "name"));
                     // A missing or non-hex property leaves the id at its default 0. For example,
                     // "054c" parses to 1356.
                     try
@@ -213,47 +213,47 @@ internal class LinuxGamepadWatcher : IDisposable
                     // The item is added before its remaining fields are set. The list holds the
                     // same reference, so the later assignments still show in it.
                     list.Add(item);
-                    item.LocationPath = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/bustype");
-                    item.IdentitySuffix = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/version");
+                    item.Bustype = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/bustype");
+                    item.Version = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/version");
                     // Bluetooth devices take the adapter address and the device name. USB devices
                     // take manufacturer, product and serial. Anything else falls back to the name
                     // alone.
-                    if (item.IsSimulated)
+                    if (item.IsBluetooth)
                     {
-                        item.ParentKey = (string)UdevLibraryLoader.DeviceGetSysattrValue(bluetoothDevice, "address");
-                        item.InstanceKey = item.RevisionTag;
+                        item.BluetoothAddress = (string)UdevLibraryLoader.DeviceGetSysattrValue(bluetoothDevice, "address");
+                        item.ProductName = item.Name;
                     }
                     else
                     {
                         IntPtr usbDevice = UdevLibraryLoader.FindDevice(device, "usb", "usb_device");
                         if (usbDevice != IntPtr.Zero)
                         {
-                            item.Alias = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "manufacturer"));
-                            item.InstanceKey = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "product"));
-                            item.ScopeKey = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "serial"));
+                            item.Manufacturer = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "manufacturer"));
+                            item.ProductName = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "product"));
+                            item.Serial = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(usbDevice, "serial"));
                         }
                         else
                         {
-                            item.InstanceKey = item.RevisionTag;
+                            item.ProductName = item.Name;
                         }
                     }
-                    item.Descriptor.ManufacturerName = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/abs");
-                    item.Descriptor.ProductName = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ev");
-                    item.Descriptor.SerialText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ff");
-                    item.Descriptor.RevisionText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/key");
-                    item.Descriptor.DescriptionText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/led");
-                    item.Descriptor.VendorLabel = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/msc");
-                    item.Descriptor.CategoryText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/rel");
-                    item.Descriptor.InterfaceText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/snd");
-                    item.Descriptor.DriverText = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/sw");
-                    item.ExtraLabel = (string)UdevLibraryLoader.DeviceGetDevpath(device);
-                    item.AuxiliaryKey = (string)UdevLibraryLoader.DeviceGetSysname(device);
-                    item.ModelName = (string)UdevLibraryLoader.DeviceGetSyspath(device);
-                    item.SerialNumber = (string)UdevLibraryLoader.DeviceGetDevnode(device);
-                    item.IdentityText = (string)UdevLibraryLoader.DeviceGetDevnode(device);
-                    item.FirmwareTag = (string)UdevLibraryLoader.DeviceGetDevtype(device);
-                    // HasOverride is true only when the major number equals exactly 1.
-                    item.HasOverride = UdevLibraryLoader.DeviceGetIsInitialized(device) == 1;
+                    item.Capabilities.Abs = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/abs");
+                    item.Capabilities.Ev = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ev");
+                    item.Capabilities.Ff = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ff");
+                    item.Capabilities.Key = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/key");
+                    item.Capabilities.Led = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/led");
+                    item.Capabilities.Msc = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/msc");
+                    item.Capabilities.Rel = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/rel");
+                    item.Capabilities.Snd = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/snd");
+                    item.Capabilities.Sw = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/sw");
+                    item.Devpath = (string)UdevLibraryLoader.DeviceGetDevpath(device);
+                    item.Sysname = (string)UdevLibraryLoader.DeviceGetSysname(device);
+                    item.Syspath = (string)UdevLibraryLoader.DeviceGetSyspath(device);
+                    item.Devnode = (string)UdevLibraryLoader.DeviceGetDevnode(device);
+                    item.Path = (string)UdevLibraryLoader.DeviceGetDevnode(device);
+                    item.Devtype = (string)UdevLibraryLoader.DeviceGetDevtype(device);
+                    // IsInitialized is true only when udev answers exactly 1.
+                    item.IsInitialized = UdevLibraryLoader.DeviceGetIsInitialized(device) == 1;
                     // ComputeIdentity runs last, after every field has been filled.
                     item.ComputeIdentity();
                 }
