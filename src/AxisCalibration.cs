@@ -70,7 +70,7 @@ internal class AxisCalibration {
     public static implicit operator AxisCalibration(NativeRecord source) {
         if (source == null) return null;
 
-        return Create(source.Flags, source.Count, source.Stride, source.Offset, source.Length);
+        return Create(source.Minimum, source.Maximum, source.Fuzz, source.Flat, source.Resolution);
     }
 }
 

@@ -79,7 +79,7 @@ internal class AxisInput : InputEventBase
 		: base(keyCode)
 	{
 		Settings = (AxisCalibration)absInfo;
-		ResetState(absInfo.Version, Rewired.ReInput.realTime);
+		ResetState(absInfo.Value, Rewired.ReInput.realTime);
 	}
 
 	public void ResetState(int value, float time)

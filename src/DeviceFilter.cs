@@ -348,15 +348,15 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 			// Relative axes are skipped because they have no absolute range to read.
 			if(!_axes[i].Settings.IsAbsolute || !CheckRawAxisState(_axes[i].KeyCode, _absInfo)) continue;
 			_absInfo.Refresh();
-			_axes[i].ResetState(_absInfo.Version, t);
+			_axes[i].ResetState(_absInfo.Value, t);
 		}
 		for(int i = 0; i < _hatCount; i++) {
 			if(CheckRawAxisState(_hats[i].KeyCode, _absInfo)) {
 				_absInfo.Refresh();
-				_hats[i].UpdateAxis(_absInfo.Version, 0, t);
+				_hats[i].UpdateAxis(_absInfo.Value, 0, t);
 			}
 			if(CheckRawAxisState(_hats[i].KeyCodeY, _absInfo)) {
-				_hats[i].UpdateAxis(_absInfo.Version, 1, t);
+				_hats[i].UpdateAxis(_absInfo.Value, 1, t);
 			}
 		}
 		ReadKeyState(_inputBuffer);

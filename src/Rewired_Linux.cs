@@ -23,12 +23,12 @@ class RangeConfig
 }
 class NativeRecord
 {
-  public int Version;
-  public int Flags;
-  public int Count;
-  public int Stride;
-  public int Offset;
-  public int Length;
+  public int Value;
+  public int Minimum;
+  public int Maximum;
+  public int Fuzz;
+  public int Flat;
+  public int Resolution;
   public NativeRecord()
   {
   }
@@ -42,12 +42,12 @@ class NativeRecord
   /// </summary>
   public void Load(IntPtr c)
   {
-    Version = Marshal.ReadInt32(c);
-    Flags = Marshal.ReadInt32(c, 4);
-    Count = Marshal.ReadInt32(c, 8);
-    Stride = Marshal.ReadInt32(c, 12);
-    Offset = Marshal.ReadInt32(c, 16);
-    Length = Marshal.ReadInt32(c, 20);
+    Value = Marshal.ReadInt32(c);
+    Minimum = Marshal.ReadInt32(c, 4);
+    Maximum = Marshal.ReadInt32(c, 8);
+    Fuzz = Marshal.ReadInt32(c, 12);
+    Flat = Marshal.ReadInt32(c, 16);
+    Resolution = Marshal.ReadInt32(c, 20);
     return;
   }
 }
@@ -62,32 +62,32 @@ class NativeRecordHandle
       return handle;
     }
   }
-  public int Version
+  public int Value
   {
     get
     {
-      return record.Version;
+      return record.Value;
     }
   }
-  public int Flags
+  public int Minimum
   {
     get
     {
-      return record.Flags;
+      return record.Minimum;
     }
   }
-  public int Count
+  public int Maximum
   {
     get
     {
-      return record.Count;
+      return record.Maximum;
     }
   }
-  public int Offset
+  public int Flat
   {
     get
     {
-      return record.Offset;
+      return record.Flat;
     }
   }
   public NativeRecordHandle()

@@ -11,8 +11,8 @@ public class RuleTests {
 
     [Fact]
     public void AbsoluteAxesScaleToMinusOneToOneAndRestAtZero() {
-        AxisInput stick = AxisInput.CreateAbsolute(0, new NativeRecord { Flags = -32768, Count = 32767 });
-        AxisInput trigger = AxisInput.CreateAbsolute(2, new NativeRecord { Flags = 0, Count = 255 });
+        AxisInput stick = AxisInput.CreateAbsolute(0, new NativeRecord { Minimum = -32768, Maximum = 32767 });
+        AxisInput trigger = AxisInput.CreateAbsolute(2, new NativeRecord { Minimum = 0, Maximum = 255 });
         Assert.Equal(0f, stick.AxisValue);
         stick.ResetState(32767, 0f);
         Assert.Equal(1f, stick.AxisValue);
@@ -24,7 +24,7 @@ public class RuleTests {
         trigger.ResetState(255, 0f);
         Assert.Equal(1f, trigger.AxisValue);
         // A small signed range rests at its middle, not at the sum of its ends.
-        AxisInput small = AxisInput.CreateAbsolute(1, new NativeRecord { Flags = -1, Count = 1 });
+        AxisInput small = AxisInput.CreateAbsolute(1, new NativeRecord { Minimum = -1, Maximum = 1 });
         small.ResetState(1, 0f);
         Assert.Equal(1f, small.AxisValue);
     }
