@@ -127,8 +127,8 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 
 		// Zeroing both motors first leaves only the motor set below running.
 		if(stopOthers) {
-			vibrationReport.Checksum = 0;
-			vibrationReport.PayloadLength = 0;
+			vibrationReport.WeakMagnitude = 0;
+			vibrationReport.StrongMagnitude = 0;
 		}
 
 		// 1.0 gives 65535 and 0.5 gives 32767, because the cast truncates.
@@ -136,12 +136,12 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 
 		switch(motorIndex) {
 			case 0:
-				// Motor 0 goes in PayloadLength, the same field SetRumble uses for the light
-				// motor; motor 1 goes in Checksum, the heavy motor.
-				vibrationReport.PayloadLength = vibration;
+				// Motor 0 goes in StrongMagnitude, the heavy motor; motor 1 goes in WeakMagnitude,
+				// the light one. SetRumble fills the two the other way round.
+				vibrationReport.StrongMagnitude = vibration;
 				break;
 			case 1:
-				vibrationReport.Checksum = vibration;
+				vibrationReport.WeakMagnitude = vibration;
 				break;
 		}
 
@@ -150,8 +150,8 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 
 	public void SetRumble(float heavyMotorLevel, float lightMotorLevel) {
 		if(!SupportsVibration) return;
-		vibrationReport.PayloadLength = (ushort)(MathTools.Clamp01(lightMotorLevel) * 65535.0f);
-		vibrationReport.Checksum = (ushort)(MathTools.Clamp01(heavyMotorLevel) * 65535.0f);
+		vibrationReport.StrongMagnitude = (ushort)(MathTools.Clamp01(lightMotorLevel) * 65535.0f);
+		vibrationReport.WeakMagnitude = (ushort)(MathTools.Clamp01(heavyMotorLevel) * 65535.0f);
 		VibrationChanged = true;
 	}
 
@@ -162,7 +162,7 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 	private void DoVibrationOutput() {
 		if(!IsDeviceOpen) return;
 		// The effect is uploaded before the play event is written, since that event names it by
-		// outputReport.Argument.
+		// outputReport.EffectId.
 		DoDoubleMotorVibrationOutput(vibrationReport);
 		ConfigureVibrationOutputReport(vibrationReport);
 	}
@@ -178,7 +178,7 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 		int offset = HidReportLayout.InputEvent.TypeOffset;
 		_outputBuffer.Write((ushort)21, offset); // force feedback event type
 		offset += 2;
-		_outputBuffer.Write((ushort)outputReport.Argument, offset);
+		_outputBuffer.Write((ushort)outputReport.EffectId, offset);
 		offset += 2;
 		_outputBuffer.Write(1, offset); // start playback
 		LibC.Write(FileDescriptor, (IntPtr)_outputBuffer, _outputBuffer.Length);

@@ -150,14 +150,14 @@ struct DeviceEndpoint
 }
 class MessageBuffer : NativeBuffer
 {
-  public ushort Command
+  public ushort EffectType
   {
     set
     {
       base.Write(value, 0);
     }
   }
-  public short Argument
+  public short EffectId
   {
     get
     {
@@ -174,15 +174,15 @@ class MessageBuffer : NativeBuffer
 }
 class ExtendedMessageBuffer : MessageBuffer
 {
-  public ushort Checksum
+  public ushort WeakMagnitude
   {
     set
     {
-      // Offsets 16 and 18 lie beyond the base message's command and argument fields at 0 and 2.
+      // Offsets 16 and 18 lie beyond the base message's type and id fields at 0 and 2.
       base.Write(value, 18);
     }
   }
-  public ushort PayloadLength
+  public ushort StrongMagnitude
   {
     set
     {
@@ -191,8 +191,8 @@ class ExtendedMessageBuffer : MessageBuffer
   }
   public ExtendedMessageBuffer()
   {
-    Command = 80;
-    Argument = - 1;
+    EffectType = 80;
+    EffectId = -1;
   }
 }
 class FeatureOptions
