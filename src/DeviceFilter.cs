@@ -169,14 +169,14 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 
 	private void DoDoubleMotorVibrationOutput(MessageBuffer outputReport) {
 		if(outputReport == null) return;
-		HidNativeInvoker.Ioctl(FileDescriptor, (ulong)HidNativeApi.UploadEffectRequest(), (IntPtr)(NativeBuffer)outputReport);
+		HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.UploadEffectRequest(), (IntPtr)outputReport);
 	}
 
 	private void ConfigureVibrationOutputReport(MessageBuffer outputReport) {
 		// The event is written as type, code and value in that order, each field following the
 		// previous one.
 		int offset = HidReportLayout.InputEvent.TypeOffset;
-		_outputBuffer.Write((ushort)21, offset); // force feedback event type
+		_outputBuffer.Write((ushort)EV_FF, offset);
 		offset += 2;
 		_outputBuffer.Write((ushort)outputReport.EffectId, offset);
 		offset += 2;
@@ -263,9 +263,9 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 		try {
 			// Types 1, 3 and 2 are the kernel's key, absolute and relative event types. All three
 			// queries must succeed; otherwise _initialized stays false and every list stays empty.
-			if(HidNativeInvoker.Ioctl(FileDescriptor, (ulong)HidNativeApi.GetBitsRequest(1, keyBitsSize), keyBits) >= 0 &&
-				HidNativeInvoker.Ioctl(FileDescriptor, (ulong)HidNativeApi.GetBitsRequest(3, absBitsSize), absBits) >= 0 &&
-				HidNativeInvoker.Ioctl(FileDescriptor, (ulong)HidNativeApi.GetBitsRequest(2, relBitsSize), relBits) >= 0) {
+			if(HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetBitsRequest(EV_KEY, keyBitsSize), keyBits) >= 0 &&
+				HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetBitsRequest(EV_ABS, absBitsSize), absBits) >= 0 &&
+				HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetBitsRequest(EV_REL, relBitsSize), relBits) >= 0) {
 
 				// Joystick and gamepad buttons first, then misc buttons, then keys
 				for(int code = 288; code <= 767; code++) {
@@ -288,14 +288,14 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 				for(int code = 0; code <= 46; code++) {
 					// Setting code to 23 makes the loop's increment resume at 24, so codes 16 to
 					// 23 are left for the hat loop below.
-					if(code == 16) {
-						code = 23;
+					if(code == ABS_HAT0X) {
+						code = ABS_HAT3Y;
 						continue;
 					}
 					// CheckRawAxisState fills _absInfo, which CreateAbsolute then reads, so the
 					// check must come first.
 					if(!HidParserUtility.TestBit(code, absBits) || !CheckRawAxisState(code, _absInfo)) continue;
-					axes.Add(AxisInput.CreateAbsolute(code, (NativeRecord)_absInfo));
+					axes.Add(AxisInput.CreateAbsolute(code, _absInfo));
 				}
 
 				// Relative axes
@@ -306,7 +306,7 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 				}
 
 				// Hats as axis pairs
-				for(int code = 16; code <= 23; code += 2) {
+				for(int code = ABS_HAT0X; code <= ABS_HAT3Y; code += 2) {
 					// A hat is tried if either half of its pair is reported; it is added below
 					// only if both X and Y ranges can be read.
 					if(!HidParserUtility.TestBit(code, absBits) && !HidParserUtility.TestBit(code + 1, absBits)) continue;
@@ -314,7 +314,7 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 					// Copy the X range now, because the Y query below overwrites _absInfo.
 					var xInfo = new NativeRecord((IntPtr)_absInfo);
 					if(CheckRawAxisState(code + 1, _absInfo)) {
-						hats.Add(new StickAngleSource(code, code + 1, xInfo, (NativeRecord)_absInfo));
+						hats.Add(new StickAngleSource(code, code + 1, xInfo, _absInfo));
 					}
 				}
 
@@ -370,13 +370,13 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 	private bool CheckRawAxisState(int rawIndex, NativeRecordHandle absInfo) {
 		// _absInfo is refreshed even when the query fails, so callers must check the result before
 		// trusting it.
-		int result = HidNativeInvoker.Ioctl(FileDescriptor, (ulong)HidNativeApi.GetAbsInfoRequest(rawIndex), (IntPtr)absInfo);
+		int result = HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetAbsInfoRequest(rawIndex), (IntPtr)absInfo);
 		absInfo.Refresh();
 		return result >= 0;
 	}
 
 	private bool ReadKeyState(NativeBuffer buffer) {
-		int result = HidNativeInvoker.Ioctl(FileDescriptor, (ulong)HidNativeApi.GetKeyStateRequest(buffer.Length), (IntPtr)buffer);
+		int result = HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetKeyStateRequest(buffer.Length), (IntPtr)buffer);
 		if(result < 0) {
 			return false;
 		}

@@ -8,8 +8,8 @@ using Rewired.Utils.Classes.Data;
 /// </summary>
 internal abstract class JoystickDevice : HardwareJoystick, IDisposable {
 
-	private const int EV_FF = 21;
-	private const int FF_RUMBLE = 80;
+	protected const int EV_FF = 21;
+	internal const int FF_RUMBLE = 80;
 
 	private readonly HardwareIdentifier identifier;
 	private readonly int productVersion;
@@ -98,7 +98,7 @@ internal abstract class JoystickDevice : HardwareJoystick, IDisposable {
 
 	private bool HasRumble() {
 		var bits = new NativeBuffer(HidParserUtility.GetLongCount(127) * HidParserUtility.LongSize);
-		if(HidNativeInvoker.Ioctl(fileDescriptor, (ulong)HidNativeApi.GetBitsRequest(EV_FF, bits.Length), bits) < 0) return false;
+		if(HidNativeInvoker.Ioctl(fileDescriptor, HidNativeApi.GetBitsRequest(EV_FF, bits.Length), bits) < 0) return false;
 		return HidParserUtility.TestBit(FF_RUMBLE, bits);
 	}
 

@@ -1176,7 +1176,7 @@ internal class JoystickInputManager : PlatformInputManager
         private ControlDeviceType ToDeviceType(JoystickKind kind)
         {
             if (kind == JoystickKind.Unknown) return (ControlDeviceType)0;
-            else if (kind == 0) return (ControlDeviceType)2;
+            else if (kind == JoystickKind.Standard) return (ControlDeviceType)2;
             else if (kind == JoystickKind.Wheel) return (ControlDeviceType)3;
             else if (kind == JoystickKind.Gamepad) return (ControlDeviceType)1;
             return (ControlDeviceType)100;

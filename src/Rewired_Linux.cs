@@ -191,7 +191,7 @@ class ExtendedMessageBuffer : MessageBuffer
   }
   public ExtendedMessageBuffer()
   {
-    EffectType = 80;
+    EffectType = JoystickDevice.FF_RUMBLE;
     EffectId = -1;
   }
 }
