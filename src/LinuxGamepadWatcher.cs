@@ -109,13 +109,13 @@ internal class LinuxGamepadWatcher : IDisposable
                 processingEvents.Enqueue(pendingEvents.Dequeue());
             }
         }
-        bool flag = false;
+        bool changed = false;
         while (processingEvents.Count > 0)
         {
             processingEvents.Dequeue();
-            flag = true;
+            changed = true;
         }
-        if (flag)
+        if (changed)
         {
             OnDevicesChanged();
         }
@@ -164,7 +164,7 @@ internal class LinuxGamepadWatcher : IDisposable
             UdevLibraryLoader.EnumerateScanDevices(enumerator);
             for (IntPtr entry = UdevLibraryLoader.EnumerateGetListEntry(enumerator); entry != IntPtr.Zero; entry = UdevLibraryLoader.ListEntryGetNext(entry))
             {
-                string path = (string)UdevLibraryLoader.ListEntryGetName(entry);
+                string path = UdevLibraryLoader.ListEntryGetName(entry);
                 IntPtr device = UdevLibraryLoader.DeviceNewFromSyspath(context, path);
                 try
                 {
@@ -186,7 +186,7 @@ internal class LinuxGamepadWatcher : IDisposable
                     HardwareIdentifier item = new HardwareIdentifier();
                     IntPtr bluetoothDevice = UdevLibraryLoader.FindDevice(device, "bluetooth", "link");
                     item.IsBluetooth = bluetoothDevice != IntPtr.Zero;
-                    item.InputDevpath = (string)UdevLibraryLoader.DeviceGetDevpath(inputDevice);
+                    item.InputDevpath = UdevLibraryLoader.DeviceGetDevpath(inputDevice);
                     item.Name = StringTools.SanitizeDeviceString((string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "name"));
                     // A missing or non-hex property leaves the id at its default 0. For example,
                     // "054c" parses to 1356.
@@ -213,14 +213,14 @@ internal class LinuxGamepadWatcher : IDisposable
                     // The item is added before its remaining fields are set. The list holds the
                     // same reference, so the later assignments still show in it.
                     list.Add(item);
-                    item.Bustype = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/bustype");
-                    item.Version = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/version");
+                    item.Bustype = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/bustype");
+                    item.Version = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "id/version");
                     // Bluetooth devices take the adapter address and the device name. USB devices
                     // take manufacturer, product and serial. Anything else falls back to the name
                     // alone.
                     if (item.IsBluetooth)
                     {
-                        item.BluetoothAddress = (string)UdevLibraryLoader.DeviceGetSysattrValue(bluetoothDevice, "address");
+                        item.BluetoothAddress = UdevLibraryLoader.DeviceGetSysattrValue(bluetoothDevice, "address");
                         item.ProductName = item.Name;
                     }
                     else
@@ -237,21 +237,21 @@ internal class LinuxGamepadWatcher : IDisposable
                             item.ProductName = item.Name;
                         }
                     }
-                    item.Capabilities.Abs = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/abs");
-                    item.Capabilities.Ev = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ev");
-                    item.Capabilities.Ff = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ff");
-                    item.Capabilities.Key = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/key");
-                    item.Capabilities.Led = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/led");
-                    item.Capabilities.Msc = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/msc");
-                    item.Capabilities.Rel = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/rel");
-                    item.Capabilities.Snd = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/snd");
-                    item.Capabilities.Sw = (string)UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/sw");
-                    item.Devpath = (string)UdevLibraryLoader.DeviceGetDevpath(device);
-                    item.Sysname = (string)UdevLibraryLoader.DeviceGetSysname(device);
-                    item.Syspath = (string)UdevLibraryLoader.DeviceGetSyspath(device);
-                    item.Devnode = (string)UdevLibraryLoader.DeviceGetDevnode(device);
-                    item.Path = (string)UdevLibraryLoader.DeviceGetDevnode(device);
-                    item.Devtype = (string)UdevLibraryLoader.DeviceGetDevtype(device);
+                    item.Capabilities.Abs = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/abs");
+                    item.Capabilities.Ev = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ev");
+                    item.Capabilities.Ff = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/ff");
+                    item.Capabilities.Key = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/key");
+                    item.Capabilities.Led = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/led");
+                    item.Capabilities.Msc = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/msc");
+                    item.Capabilities.Rel = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/rel");
+                    item.Capabilities.Snd = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/snd");
+                    item.Capabilities.Sw = UdevLibraryLoader.DeviceGetSysattrValue(inputDevice, "capabilities/sw");
+                    item.Devpath = UdevLibraryLoader.DeviceGetDevpath(device);
+                    item.Sysname = UdevLibraryLoader.DeviceGetSysname(device);
+                    item.Syspath = UdevLibraryLoader.DeviceGetSyspath(device);
+                    item.Devnode = UdevLibraryLoader.DeviceGetDevnode(device);
+                    item.Path = UdevLibraryLoader.DeviceGetDevnode(device);
+                    item.Devtype = UdevLibraryLoader.DeviceGetDevtype(device);
                     // IsInitialized is true only when udev answers exactly 1.
                     item.IsInitialized = UdevLibraryLoader.DeviceGetIsInitialized(device) == 1;
                     // ComputeIdentity runs last, after every field has been filled.
@@ -376,7 +376,7 @@ internal class LinuxGamepadWatcher : IDisposable
         // Only indices 0 through 31 are probed. A node numbered 32 or higher does not count here.
         for (int i = 0; i < 32; i++)
         {
-            string text = (string)UdevLibraryLoader.DeviceGetSysattrValue(device, "js" + i + "/dev");
+            string text = UdevLibraryLoader.DeviceGetSysattrValue(device, "js" + i + "/dev");
             if (!string.IsNullOrEmpty(text))
             {
                 return true;
@@ -400,7 +400,7 @@ internal class LinuxGamepadWatcher : IDisposable
     /// </summary>
     private static bool HasJoystickProperty(IntPtr device)
     {
-        string text = (string)UdevLibraryLoader.DeviceGetPropertyValue(device, "ID_INPUT_JOYSTICK");
+        string text = UdevLibraryLoader.DeviceGetPropertyValue(device, "ID_INPUT_JOYSTICK");
         if (string.IsNullOrEmpty(text))
         {
             return false;
@@ -448,17 +448,16 @@ internal class LinuxGamepadWatcher : IDisposable
                 {
                     break;
                 }
-                IntPtr intPtr = UdevLibraryLoader.MonitorReceiveDevice(monitorPtr);
-                if (intPtr == IntPtr.Zero)
+                IntPtr device = UdevLibraryLoader.MonitorReceiveDevice(monitorPtr);
+                if (device == IntPtr.Zero)
                 {
                     break;
                 }
-                _ = (string)UdevLibraryLoader.DeviceGetAction(intPtr);
-                DeviceEndpoint item = new DeviceEndpoint((string)UdevLibraryLoader.DeviceGetDevnode(intPtr), (string)UdevLibraryLoader.DeviceGetSubsystem(intPtr), (string)UdevLibraryLoader.DeviceGetDevtype(intPtr), (string)UdevLibraryLoader.DeviceGetAction(intPtr));
+                DeviceEndpoint item = new DeviceEndpoint(UdevLibraryLoader.DeviceGetDevnode(device), UdevLibraryLoader.DeviceGetSubsystem(device), UdevLibraryLoader.DeviceGetDevtype(device), UdevLibraryLoader.DeviceGetAction(device));
                 pendingEvents.Enqueue(item);
                 // Each received device is released once its strings have been copied into the
                 // endpoint.
-                UdevLibraryLoader.DeviceUnref(intPtr);
+                UdevLibraryLoader.DeviceUnref(device);
             }
         }
     }

@@ -295,16 +295,16 @@ internal static class UdevLibraryLoader {
 				// An exception while reading one device skips only that device, and the walk moves
 				// on to the next.
 				try {
-					// Relies on the explicit conversion from NativeUtf8String to string. A device
+					// Relies on the conversion from NativeUtf8String to string. A device
 					// with no subsystem gives an empty or null result and is skipped.
-					string deviceSubsystem = (string)DeviceGetSubsystem(device);
+					string deviceSubsystem = DeviceGetSubsystem(device);
 					if (!string.IsNullOrEmpty(deviceSubsystem) && subsystem.Equals(deviceSubsystem, StringComparison.OrdinalIgnoreCase)) {
 						// A null or empty devtype means "any value", so the first device in
 						// the subsystem is returned.
 						if (string.IsNullOrEmpty(devtype)) {
 							return device;
 						}
-						string deviceValue = (string)DeviceGetDevtype(device);
+						string deviceValue = DeviceGetDevtype(device);
 						// The comparison is called on devtype, so a null value read from the
 						// device simply fails to match instead of throwing.
 						if (devtype.Equals(deviceValue, StringComparison.OrdinalIgnoreCase)) {
