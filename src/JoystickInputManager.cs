@@ -425,9 +425,9 @@ internal class JoystickInputManager : PlatformInputManager
             JoystickRegistry.JoystickRecord record = _registry.FindMatch(joystick, matchMode);
             // A record whose Rewired id is already held by a current joystick is skipped, so the
             // same Rewired id is never given out twice.
-            if (record == null || HasRewiredId(joysticks, record.rewiredId2)) continue;
+            if (record == null || HasRewiredId(joysticks, record.rewiredId)) continue;
 
-            int inputManagerId = record.inputManagerId2;
+            int inputManagerId = record.inputManagerId;
             if (inputManagerId < 0) continue;
 
             // A stored id may already belong to a device restored earlier in this pass. In that
@@ -437,11 +437,11 @@ internal class JoystickInputManager : PlatformInputManager
             {
                 // The stored id is in use, so get a unique one
                 inputManagerId = GetUnusedJoystickId(joysticks);
-                record.inputManagerId2 = inputManagerId;
+                record.inputManagerId = inputManagerId;
             }
 
             joystick.inputManagerId = inputManagerId;
-            joystick.rewiredId = record.rewiredId2;
+            joystick.rewiredId = record.rewiredId;
             _registry.Register(joystick);
         }
     }
@@ -1310,10 +1310,10 @@ internal class JoystickInputManager : PlatformInputManager
     {
         public class JoystickRecord
         {
-            public int rewiredId2;
-            public System.Guid instanceGuid2;
-            public System.Guid persistentGuid2;
-            public int inputManagerId2;
+            public int rewiredId;
+            public System.Guid instanceGuid;
+            public System.Guid persistentGuid;
+            public int inputManagerId;
             public int rawAxisCount;
             public int rawButtonCount;
             public int rawHatCount;
@@ -1322,12 +1322,12 @@ internal class JoystickInputManager : PlatformInputManager
             {
                 // A matching Rewired id wins even when the layout differs, because the id
                 // identifies the controller to the rest of the system.
-                if (js.rewiredId == this.rewiredId2) return true; // RewiredId match
+                if (js.rewiredId == this.rewiredId) return true; // RewiredId match
                 if (this.rawAxisCount != js.rawAxisCount) return false; // Axis count mismatch
                 if (this.rawButtonCount != js.rawButtonCount) return false; // Button count mismatch
                 if (this.rawHatCount != js.rawHatCount) return false; // Hat count mismatch
-                if (matchType == MatchMode.InstanceGuid) return this.instanceGuid2 == js.deviceGuid;
-                if (matchType == MatchMode.PersistentGuid) return this.persistentGuid2 == js.hashGuid;
+                if (matchType == MatchMode.InstanceGuid) return this.instanceGuid == js.deviceGuid;
+                if (matchType == MatchMode.PersistentGuid) return this.persistentGuid == js.hashGuid;
                 return false;
             }
         }
@@ -1360,10 +1360,10 @@ internal class JoystickInputManager : PlatformInputManager
 
                 // Found match
                 JoystickRecord record = this.records[i];
-                record.rewiredId2 = js.rewiredId;
-                record.instanceGuid2 = js.deviceGuid;
-                record.persistentGuid2 = js.hashGuid;
-                record.inputManagerId2 = js.inputManagerId;
+                record.rewiredId = js.rewiredId;
+                record.instanceGuid = js.deviceGuid;
+                record.persistentGuid = js.hashGuid;
+                record.inputManagerId = js.inputManagerId;
                 record.rawAxisCount = js.rawAxisCount;
                 record.rawButtonCount = js.rawButtonCount;
                 record.rawHatCount = js.rawHatCount;
@@ -1377,10 +1377,10 @@ internal class JoystickInputManager : PlatformInputManager
             // Did not find an existing entry, so create a new one
             this.records.Add(new JoystickRegistry.JoystickRecord()
             {
-                rewiredId2 = js.rewiredId,
-                instanceGuid2 = js.deviceGuid,
-                persistentGuid2 = js.hashGuid,
-                inputManagerId2 = js.inputManagerId,
+                rewiredId = js.rewiredId,
+                instanceGuid = js.deviceGuid,
+                persistentGuid = js.hashGuid,
+                inputManagerId = js.inputManagerId,
                 rawAxisCount = js.rawAxisCount,
                 rawButtonCount = js.rawButtonCount,
                 rawHatCount = js.rawHatCount,
@@ -1413,7 +1413,7 @@ internal class JoystickInputManager : PlatformInputManager
             for (int i = this.records.Count - 1; i >= 0; i--)
             {
                 if (i == ignoreIndex) continue;
-                if (this.records[i].rewiredId2 == rewiredId || this.records[i].instanceGuid2 == deviceId)
+                if (this.records[i].rewiredId == rewiredId || this.records[i].instanceGuid == deviceId)
                 {
                     this.records.RemoveAt(i);
                 }
