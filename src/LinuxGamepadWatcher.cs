@@ -483,13 +483,13 @@ internal class LinuxGamepadWatcher : IDisposable
 
     public void Dispose()
     {
-        Dispose2(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 
     ~LinuxGamepadWatcher()
     {
-        Dispose2(false);
+        Dispose(false);
     }
 
     /// <summary>
@@ -497,7 +497,7 @@ internal class LinuxGamepadWatcher : IDisposable
     /// also run from the finalizer. disposed is set last, so a repeat call after completion does
     /// nothing.
     /// </summary>
-    protected virtual void Dispose2(bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         if (disposed)
         {
