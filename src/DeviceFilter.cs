@@ -169,7 +169,7 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 
 	private void DoDoubleMotorVibrationOutput(MessageBuffer outputReport) {
 		if(outputReport == null) return;
-		HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.UploadEffectRequest(), (IntPtr)outputReport);
+		HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.UploadEffectRequest(), outputReport);
 	}
 
 	private void ConfigureVibrationOutputReport(MessageBuffer outputReport) {
@@ -370,13 +370,13 @@ internal partial class DeviceFilter : JoystickDevice, IDisposable, HardwareJoyst
 	private bool CheckRawAxisState(int rawIndex, NativeRecordHandle absInfo) {
 		// _absInfo is refreshed even when the query fails, so callers must check the result before
 		// trusting it.
-		int result = HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetAbsInfoRequest(rawIndex), (IntPtr)absInfo);
+		int result = HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetAbsInfoRequest(rawIndex), absInfo);
 		absInfo.Refresh();
 		return result >= 0;
 	}
 
 	private bool ReadKeyState(NativeBuffer buffer) {
-		int result = HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetKeyStateRequest(buffer.Length), (IntPtr)buffer);
+		int result = HidNativeInvoker.Ioctl(FileDescriptor, HidNativeApi.GetKeyStateRequest(buffer.Length), buffer);
 		if(result < 0) {
 			return false;
 		}
