@@ -250,7 +250,7 @@ internal class LinuxGamepadWatcher : IDisposable
                     item.Sysname = UdevLibraryLoader.DeviceGetSysname(device);
                     item.Syspath = UdevLibraryLoader.DeviceGetSyspath(device);
                     item.Devnode = UdevLibraryLoader.DeviceGetDevnode(device);
-                    item.Path = UdevLibraryLoader.DeviceGetDevnode(device);
+                    item.Path = item.Devnode;
                     item.Devtype = UdevLibraryLoader.DeviceGetDevtype(device);
                     // IsInitialized is true only when udev answers exactly 1.
                     item.IsInitialized = UdevLibraryLoader.DeviceGetIsInitialized(device) == 1;
